@@ -1,0 +1,19 @@
+using GalsaLia.EmailManager.Features.Com;
+using System;
+
+namespace GalsaLia.EmailManager.Features.Users
+{
+	public static class UserContext
+	{
+		/// <summary>
+		/// Replaceable strategy; the returned wrapper must be disposed by the caller.
+		/// </summary>
+		public static Func<LandLord<Outlook.Recipient>> DefaultStrategy = () =>
+		{
+			return new LandLord<Outlook.Recipient>((Outlook.Recipient)((Outlook._NameSpace)OutlookApplication.Current.Session).CurrentUser);
+		};
+
+		public static LandLord<Outlook.Recipient> GetCurrentUser()
+			=> DefaultStrategy();
+	}
+}
