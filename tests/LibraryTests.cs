@@ -1,23 +1,29 @@
 using System;
-using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using IxsaLia.Identity.DesktopClientCore;
 using IxsaLia.Login;
+using Meziantou.Framework.Win32;
 using Xunit;
 
 namespace GalsaLia.Tests;
 
-public class LibraryTests
+[Collection("services")]
+public class AuthClientTests
 {
-    static LibraryTests()
+    private const string Scope = "openid profile email offline_access";
+
+    private readonly ServicesFixture _services;
+
+    public AuthClientTests(ServicesFixture services)
     {
-        Environment.SetEnvironmentVariable("CREDENTIAL_STORE_FILE", Path.Combine(Path.GetTempPath(), "galsalia-tests", Guid.NewGuid() + ".txt"));
+        _services = services;
     }
 
     [Fact]
-    public async Task AuthClientWithNothingStoredIsNotLoggedIn()
+    public async Task WithNothingStoredIsNotLoggedIn()
     {
-        var client = new AuthClient("http://127.0.0.1:1", "client", "openid", "AuthClientNothingStored", true);
+        var client = new AuthClient(_services.BaseUrl, "test-client", Scope, "AuthNothingStored", true);
 
         TokenRefreshResult token = await client.GetTokenAsync();
         LoginDetails login = await client.AttemptLoginAsync();
@@ -29,12 +35,106 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task LoginClientWithNothingStoredIsNotLoggedIn()
+    public async Task SignsInSilentlyFromTheStoredRefreshToken()
     {
-        var client = new LoginClient("client", "connection", "LoginClientNothingStored", baseUrl: "http://127.0.0.1:1");
+        Services.Program.StoreSignIn(_services.Host, "AuthStored", "test-client");
+        string stored = CredentialManager.ReadCredential("AuthStored").Password;
+        var client = new AuthClient(_services.BaseUrl, "test-client", Scope, "AuthStored", true);
+
+        LoginDetails login = await client.AttemptLoginAsync();
+        TokenRefreshResult token = await client.GetTokenAsync();
+
+        Assert.True(login.IsLoggedIn, login.LoginMessage);
+        Assert.Equal("Test User", login.UserDisplay);
+        Assert.True(token.IsSuccess);
+        Assert.Equal("7b1c2d0e-0001", client.GetClaims(token.AccessToken).Single(c => c.Type == "sub").Value);
+        Credential renewed = CredentialManager.ReadCredential("AuthStored");
+        Assert.Equal("test.user@example.com", renewed.UserName);
+        Assert.NotEqual(stored, renewed.Password);
+    }
+
+    [Fact]
+    public async Task LogoutClearsTheStoredTokenBeforeTheBrowser()
+    {
+        Services.Program.StoreSignIn(_services.Host, "AuthLogout", "test-client");
+        var client = new AuthClient(_services.BaseUrl, "test-client", Scope, "AuthLogout", true);
+        Assert.True((await client.AttemptLoginAsync()).IsLoggedIn);
+
+        // The browser step can't run here: Mono can't open a URL through the shell.
+        await Record.ExceptionAsync(() => client.LogoutAsync());
+
+        Assert.Null(CredentialManager.ReadCredential("AuthLogout"));
+        Assert.False((await new AuthClient(_services.BaseUrl, "test-client", Scope, "AuthLogout", true).AttemptLoginAsync()).IsLoggedIn);
+    }
+}
+
+[Collection("services")]
+public class LoginClientTests
+{
+    private const string Secret = "c3RhbmQtaW4tYXV0aDAtY2xpZW50LXNlY3JldC1mb3ItbG9naW5jbGllbnQtb2sh";
+
+    private readonly ServicesFixture _services;
+
+    public LoginClientTests(ServicesFixture services)
+    {
+        _services = services;
+    }
+
+    private LoginClient Client(string credentialName, string secret = "") =>
+        new("test-client", "Username-Password", credentialName, secret, true, _services.BaseUrl);
+
+    [Fact]
+    public async Task WithNothingStoredIsNotLoggedIn()
+    {
+        LoginClient client = Client("LoginNothingStored");
 
         Assert.False(await client.AttemptLoginAsync());
         Assert.Equal(string.Empty, await client.GetTokenAsync());
         Assert.False(client.LoggedIn);
+    }
+
+    [Fact]
+    public async Task LogsInStoresTheTokenAndLogsInAgainFromIt()
+    {
+        LoginClient client = Client("LoginRight", Secret);
+
+        Assert.True(await client.LoginAsync("test.user@example.com", "Passw0rd!"));
+        Assert.True(await Client("LoginRight").AttemptLoginAsync());
+
+        client.Logout();
+
+        Assert.False(client.LoggedIn);
+        Assert.False(await Client("LoginRight").AttemptLoginAsync());
+    }
+
+    [Fact]
+    public async Task WrongPasswordIsRefused()
+    {
+        LoginClient client = Client("LoginWrong");
+
+        Assert.False(await client.LoginAsync("test.user@example.com", "wrong"));
+        Assert.False(client.LoggedIn);
+        Assert.False(await Client("LoginWrong").AttemptLoginAsync());
+    }
+
+    [Fact]
+    public async Task TokenSignedWithAnotherSecretIsRefused()
+    {
+        LoginClient client = Client("LoginOtherSecret", Convert.ToBase64String(new byte[32]));
+
+        Assert.False(await client.LoginAsync("test.user@example.com", "Passw0rd!"));
+    }
+
+    [Fact]
+    public async Task DelegatedTokenIsForTheTargetApp()
+    {
+        LoginClient client = Client("LoginDelegated");
+        Assert.True(await client.LoginAsync("test.user@example.com", "Passw0rd!"));
+
+        string token = await client.GetDelegatedTokenAsync("other-app");
+
+        var jwt = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(token);
+        Assert.Equal("other-app", jwt.Audiences.Single());
+        Assert.Equal("test.user@example.com", jwt.Claims.Single(c => c.Type == "email").Value);
     }
 }

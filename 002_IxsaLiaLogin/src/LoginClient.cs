@@ -407,6 +407,7 @@ namespace IxsaLia.Login
                 claims = string.IsNullOrEmpty(secret)
                     ? JwtBuilder.Create()
                         .WithAlgorithm(new JWT.Algorithms.HMACSHA256Algorithm()) // symmetric
+                        .WithVerifySignature(false)
                         .Decode<Dictionary<string, object>>(token)
                     : JwtBuilder.Create()
                         .WithAlgorithm(new JWT.Algorithms.HMACSHA256Algorithm()) // symmetric

@@ -1,0 +1,148 @@
+// Stand-in for the servers the add-in and its sign-in libraries talk to: one small HTTP server on 127.0.0.1.
+// Routes are registered by the parts beside this file (IdentityServer, Auth0Login, UpdateFeed).
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Services;
+
+public class Request
+{
+    public HttpListenerRequest Raw { get; set; }
+
+    public string Body { get; set; }
+
+    public NameValueCollection Query => Raw.QueryString;
+
+    public NameValueCollection Form => HttpUtility.ParseQueryString(Body ?? string.Empty);
+
+    public JObject Json => string.IsNullOrWhiteSpace(Body) ? new JObject() : JObject.Parse(Body);
+
+    public string Bearer => Raw.Headers["Authorization"] is { } h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h.Substring(7).Trim() : null;
+}
+
+public class Response
+{
+    public int Status { get; set; } = 200;
+
+    public string ContentType { get; set; } = "application/json";
+
+    public byte[] Body { get; set; } = new byte[0];
+
+    public string Location { get; set; }
+
+    public static Response Json(object value, int status = 200) =>
+        new() { Status = status, Body = Encoding.UTF8.GetBytes(value is string s ? s : JsonConvert.SerializeObject(value)) };
+
+    public static Response Error(int status, string error, string description = null) =>
+        Json(new { error, error_description = description }, status);
+
+    public static Response Redirect(string location) => new() { Status = 302, Location = location };
+}
+
+public class ServiceHost : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    private readonly Dictionary<string, Func<Request, Response>> _routes = new(StringComparer.OrdinalIgnoreCase);
+
+    public ServiceHost(int port, string dataFile = null)
+    {
+        BaseUrl = $"http://127.0.0.1:{port}";
+        Data = JObject.Parse(File.ReadAllText(dataFile ?? DefaultDataFile));
+        Tokens = new TokenIssuer((string)Data["signingSecret"]);
+        _listener.Prefixes.Add(BaseUrl + "/");
+        Identity = new IdentityServer(this);
+        new Auth0Login(this);
+        new UpdateFeed(this);
+    }
+
+    public static string DefaultDataFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "services.json");
+
+    public string BaseUrl { get; }
+
+    public JObject Data { get; }
+
+    public TokenIssuer Tokens { get; }
+
+    public IdentityServer Identity { get; }
+
+    public void Map(string method, string path, Func<Request, Response> handler) => _routes[method + " " + path] = handler;
+
+    public ServiceHost Start()
+    {
+        _listener.Start();
+        Task.Run(Loop);
+        return this;
+    }
+
+    private async Task Loop()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await _listener.GetContextAsync();
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            _ = Task.Run(() => Handle(context));
+        }
+    }
+
+    private void Handle(HttpListenerContext context)
+    {
+        Response response;
+        try
+        {
+            var request = new Request { Raw = context.Request };
+            using (var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding ?? Encoding.UTF8))
+            {
+                request.Body = reader.ReadToEnd();
+            }
+
+            response = _routes.TryGetValue(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath.TrimEnd('/'), out var handler)
+                ? handler(request)
+                : Response.Error(404, "not_found", context.Request.Url.AbsolutePath);
+        }
+        catch (Exception e)
+        {
+            response = Response.Error(500, "server_error", e.Message);
+        }
+
+        try
+        {
+            context.Response.StatusCode = response.Status;
+            context.Response.ContentType = response.ContentType;
+            if (response.Location != null)
+            {
+                context.Response.RedirectLocation = response.Location;
+            }
+
+            context.Response.ContentLength64 = response.Body.Length;
+            context.Response.OutputStream.Write(response.Body, 0, response.Body.Length);
+            context.Response.Close();
+        }
+        catch (Exception)
+        {
+            // The client went away.
+        }
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        _listener.Close();
+    }
+}

@@ -1,0 +1,24 @@
+// Part of the server stand-in: the update and feature-flag JSON, keyed by track (version, url, runParams, IdentityEnabled).
+using Newtonsoft.Json.Linq;
+
+namespace Services;
+
+public class UpdateFeed
+{
+    public UpdateFeed(ServiceHost host)
+    {
+        host.Map("GET", "/update/version.json", _ =>
+        {
+            var feed = (JObject)host.Data["update"].DeepClone();
+            foreach (JProperty track in feed.Properties())
+            {
+                if (((string)track.Value["url"])?.StartsWith("/") == true)
+                {
+                    track.Value["url"] = host.BaseUrl + (string)track.Value["url"];
+                }
+            }
+
+            return Response.Json(feed.ToString());
+        });
+    }
+}
