@@ -56,6 +56,22 @@ namespace GalsaLia.EmailManager
 		static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
 		#endregion	// dll imports
 
+		[ComImport, Guid("00000114-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+		interface IOleWindow
+		{
+			void GetWindow(out IntPtr phwnd);
+		}
+
+		/// <summary>
+		///   The handle of an Outlook explorer or inspector window; zero when there is none.
+		/// </summary>
+		internal static IntPtr GetOutlookWindowHandle(object window)
+		{
+			var hWnd = IntPtr.Zero;
+			(window as IOleWindow)?.GetWindow(out hWnd);
+			return hWnd;
+		}
+
 		TaskDialog _emrtsDialog;
 		TaskDialog _hnTaskDialog;
 		TaskDialog _errTaskDialog;
@@ -1165,7 +1181,7 @@ namespace GalsaLia.EmailManager
 			// Unhandled WPF dispatcher exceptions are routed to the same error dialog as add-in
 			// errors.
 			System.Windows.Threading.Dispatcher.CurrentDispatcher.UnhandledException += CurrentDispatcher_UnhandledException;
-			Execute.InitializeWithDispatcher();
+			PlatformProvider.Current = new DefaultPlatformProvider();
 			// TLS 1.2 is forced process-wide before any network call, including the feature-flag
 			// download just below.
 			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;

@@ -27,11 +27,11 @@ namespace GalsaLia.EmailManager.Common
                     sGalsaLiaPath = sGalsaLiaPath.Replace("\"", "");
 
                     // The value must end in GALSALIA.EXE, case-insensitively. A value shorter than
-                    // 10 characters throws ArgumentOutOfRangeException, which is logged and
+                    // 12 characters throws ArgumentOutOfRangeException, which is logged and
                     // rethrown like the custom exception.
-                    if ((sGalsaLiaPath.Substring(sGalsaLiaPath.Length - 10, 10)).ToUpper() == "GALSALIA.EXE")
+                    if ((sGalsaLiaPath.Substring(sGalsaLiaPath.Length - 12, 12)).ToUpper() == "GALSALIA.EXE")
                     {
-                        sGalsaLiaPath = sGalsaLiaPath.Substring(0, (sGalsaLiaPath.Length - 10));
+                        sGalsaLiaPath = sGalsaLiaPath.Substring(0, (sGalsaLiaPath.Length - 12));
                     }
                     else
                     {

@@ -3,6 +3,7 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace GalsaLia.EmailManager.Common
 {

@@ -1,7 +1,7 @@
 using System.Net.Http;
 using IxsaLia.Core.Extensions;
 using GalsaLia.EmailManager.Common.Api;
-using GalsaLia.EmailManager.Common.AppState;
+using static GalsaLia.EmailManager.Common.AppState;
 
 namespace GalsaLia.EmailManager.Features.Cache
 {

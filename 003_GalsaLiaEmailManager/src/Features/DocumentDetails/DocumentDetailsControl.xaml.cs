@@ -50,7 +50,7 @@ namespace GalsaLia.EmailManager.Features.DocumentDetails
 			try
 			{
 				var context = DataContext as DocumentDetailsViewModel;
-				var clients = await ServiceCache.ClientService.GetAll(refreshCache: true);
+				var clients = await ServiceCache.ClientService.GetAll(forceServerFetch: true);
 
 				if (context == null)
 				{
@@ -94,7 +94,7 @@ namespace GalsaLia.EmailManager.Features.DocumentDetails
 			try
 			{
 				var context = DataContext as DocumentDetailsViewModel;
-				var teams = await ServiceCache.TeamService.GetAll(refreshCache: true);
+				var teams = await ServiceCache.TeamService.GetAll(forceServerFetch: true);
 
 				if (context == null)
 				{
@@ -140,7 +140,7 @@ namespace GalsaLia.EmailManager.Features.DocumentDetails
 				// Filters depend on the selected team; a null team fetches filters with no team
 				// id.
 				int? teamId = context.Details.Team?.Id;
-				var filters = await ServiceCache.FilterService.GetAllForDocuments(teamId, refreshCache: true);
+				var filters = await ServiceCache.FilterService.GetAllForDocuments(teamId, forceServerFetch: true);
 
 				// This check comes after context was already dereferenced above.
 				if (context == null)

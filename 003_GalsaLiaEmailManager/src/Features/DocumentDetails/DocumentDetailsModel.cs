@@ -2,6 +2,7 @@ using GalsaLia.EmailManager.Common.Api;
 using GalsaLia.EmailManager.Common.Validation;
 using System;
 using System.ComponentModel.DataAnnotations;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace GalsaLia.EmailManager.Features.DocumentDetails
 {

@@ -1,3 +1,5 @@
+using Outlook = Microsoft.Office.Interop.Outlook;
+
 namespace GalsaLia.EmailManager.Features.DocumentDetails
 {
 	/// <summary>

@@ -139,10 +139,10 @@ namespace GalsaLia.EmailManager.Features.DocumentDetails
 
 			try
 			{
-				var clients = await ServiceCache.ClientService.GetAll(refreshCache: false);
+				var clients = await ServiceCache.ClientService.GetAll(forceServerFetch: false);
 				_clients.AddRange(clients);
 
-				var teams = await ServiceCache.TeamService.GetAll(refreshCache: false);
+				var teams = await ServiceCache.TeamService.GetAll(forceServerFetch: false);
 				// A nameless placeholder team is inserted first and selected, so the initial team
 				// id is its default.
 				_teams.Add(new Team { Name = "Please select a Team..." });
@@ -156,7 +156,7 @@ namespace GalsaLia.EmailManager.Features.DocumentDetails
 				_filters.Clear();
 
 				int? teamId = _details.Team?.Id;
-				var filters = await ServiceCache.FilterService.GetAllForDocuments(teamId, refreshCache: false);
+				var filters = await ServiceCache.FilterService.GetAllForDocuments(teamId, forceServerFetch: false);
 
 				// Filters get the same placeholder-first pattern, and the placeholder is selected
 				// by default.

@@ -2,6 +2,7 @@ using GalsaLia.EmailManager.Common;
 using GalsaLia.EmailManager.Features.Com;
 using GalsaLia.EmailManager.Features.Users;
 using System;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace GalsaLia.EmailManager.Features.DocumentDetails
 {

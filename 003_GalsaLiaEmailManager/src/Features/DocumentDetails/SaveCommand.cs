@@ -1,7 +1,6 @@
 using GalsaLia.EmailManager.Common;
 using GalsaLia.EmailManager.Common.Api;
 using GalsaLia.EmailManager.Common.Commands;
-using GalsaLia.EmailManager.Common.OutlookFeatures;
 using GalsaLia.EmailManager.Features.Cache;
 using Microsoft.Office.Interop.Outlook;
 using Serilog;

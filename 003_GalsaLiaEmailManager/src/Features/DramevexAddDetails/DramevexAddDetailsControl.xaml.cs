@@ -8,8 +8,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using GalsaLia.EmailManager.Common.Commands;
-using GalsaLia.EmailManager.Features.DramevexAddDetails.ViewModels;
-using GalsaLia.EmailManager.Features.DramevexAddDetails.Models;
 
 namespace GalsaLia.EmailManager.Features.DramevexAddDetails
 {

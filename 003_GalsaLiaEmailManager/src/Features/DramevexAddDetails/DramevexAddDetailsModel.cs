@@ -1,6 +1,5 @@
 using GalsaLia.EmailManager.Common;
 using GalsaLia.EmailManager.Common.Api;
-using GalsaLia.EmailManager.Common.OutlookFeatures;
 using GalsaLia.EmailManager.Common.Validation;
 using Microsoft.Office.Interop.Outlook;
 using System;

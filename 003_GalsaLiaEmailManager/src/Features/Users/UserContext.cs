@@ -1,5 +1,6 @@
 using GalsaLia.EmailManager.Features.Com;
 using System;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace GalsaLia.EmailManager.Features.Users
 {

@@ -1,6 +1,7 @@
 using GalsaLia.EmailManager.Features.Com;
 using System;
 using System.Runtime.InteropServices;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace GalsaLia.EmailManager.Features.VersionTolerance
 {
