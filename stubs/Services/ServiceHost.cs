@@ -1,9 +1,10 @@
 // Stand-in for the servers the add-in and its sign-in libraries talk to: one small HTTP server on 127.0.0.1.
-// Routes are registered by the parts beside this file (IdentityServer, Auth0Login, UpdateFeed).
+// Routes are registered by the parts beside this file (IdentityServer, Auth0Login, UpdateFeed, OnlineApi, HubApi).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -19,11 +20,15 @@ public class Request
 
     public string Body { get; set; }
 
+    public byte[] BodyBytes { get; set; }
+
     public NameValueCollection Query => Raw.QueryString;
 
     public NameValueCollection Form => HttpUtility.ParseQueryString(Body ?? string.Empty);
 
     public JObject Json => string.IsNullOrWhiteSpace(Body) ? new JObject() : JObject.Parse(Body);
+
+    public string Tail { get; set; }
 
     public string Bearer => Raw.Headers["Authorization"] is { } h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h.Substring(7).Trim() : null;
 }
@@ -62,6 +67,8 @@ public class ServiceHost : IDisposable
         Identity = new IdentityServer(this);
         new Auth0Login(this);
         new UpdateFeed(this);
+        Online = new OnlineApi(this);
+        Hub = new HubApi(this);
     }
 
     public static string DefaultDataFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "services.json");
@@ -73,6 +80,10 @@ public class ServiceHost : IDisposable
     public TokenIssuer Tokens { get; }
 
     public IdentityServer Identity { get; }
+
+    public OnlineApi Online { get; }
+
+    public HubApi Hub { get; }
 
     public void Map(string method, string path, Func<Request, Response> handler) => _routes[method + " " + path] = handler;
 
@@ -107,12 +118,18 @@ public class ServiceHost : IDisposable
         try
         {
             var request = new Request { Raw = context.Request };
-            using (var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding ?? Encoding.UTF8))
+            using (var body = new MemoryStream())
             {
-                request.Body = reader.ReadToEnd();
+                context.Request.InputStream.CopyTo(body);
+                request.BodyBytes = body.ToArray();
+                request.Body = Encoding.UTF8.GetString(request.BodyBytes);
             }
 
-            response = _routes.TryGetValue(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath.TrimEnd('/'), out var handler)
+            string path = context.Request.Url.AbsolutePath.TrimEnd('/');
+            // A route ending in "/*" takes the rest of the path (Request.Tail).
+            string prefix = _routes.Keys.FirstOrDefault(k => k.EndsWith("/*") && (context.Request.HttpMethod + " " + path).StartsWith(k.TrimEnd('*'), StringComparison.OrdinalIgnoreCase));
+            request.Tail = prefix is null ? null : Uri.UnescapeDataString(path.Substring(prefix.Length - 2 - context.Request.HttpMethod.Length));
+            response = _routes.TryGetValue(context.Request.HttpMethod + " " + path, out var handler) || (prefix != null && _routes.TryGetValue(prefix, out handler))
                 ? handler(request)
                 : Response.Error(404, "not_found", context.Request.Url.AbsolutePath);
         }
