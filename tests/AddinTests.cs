@@ -1,0 +1,283 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Xml.Linq;
+using AddinExpress.MSO;
+using GalsaLia.EmailManager;
+using Microsoft.Office.Interop.Outlook;
+using Microsoft.Office.Interop.Outlook.InMemory;
+using Microsoft.Win32;
+using OutlookHost;
+using Xunit;
+
+namespace GalsaLia.Tests;
+
+// The on-premise add-in (useCloud and useHub false) as the host stand-in drives it. Each test body runs in an
+// add-in AppDomain of its own (the add-in keeps its settings and Outlook in static state); the bodies are lambdas
+// that capture nothing, run by name there. One at a time: GalsaLia's registration and pending entries are the
+// user's registry.
+[CollectionDefinition("addin", DisableParallelization = true)]
+public class AddinCollection { }
+
+[Collection("addin")]
+public class AddinTests
+{
+    [Fact]
+    public void StartupCreatesTheGalsaLiaFoldersAndSettingsMessageOnce() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        host.Module.Dispose();
+        host.Load(); // a second start on the same mailbox
+
+        var galsaLia = host.App.Root.Subfolders.Cast<MailFolder>().Single(f => f.Name == "GalsaLia");
+        Assert.Equal(new[] { "Received Email", "Sent Email" }, galsaLia.Subfolders.Cast<MailFolder>().Select(f => f.Name));
+        Assert.Equal("GalsaLia Email Manager Settings Message", galsaLia.Mails.Single().Subject);
+        Assert.Empty(host.App.Drafts.Mails);
+        Assert.Matches(@"^Version: \d+\.\d+", host.Controls.Single(c => c.Caption?.StartsWith("Version:") == true).Caption);
+        Assert.False(host.Control("Received Email").IsAvailable); // the menu waits for the first folder switch
+        host.Execute("folder Inbox");
+        Assert.True(host.Control("Received Email").IsAvailable); // menu enabled: the Inbox is current
+        Assert.Equal(2, Addin.UpdateFeedReads); // the feature flags, once per start: Local skips the update check
+    });
+
+    [Fact]
+    public void StartupChecksForUpdatesWhenNotLocal() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        Assert.True(host.Pump(() => Addin.UpdateFeedReads == 2), "the update check did not read the feed");
+        Assert.True(host.Control("Received Email").IsAvailable);
+    }, environment: "Test");
+
+    [Fact]
+    public void StartupDisablesTheManagerWhenGalsaLiaIsNotInstalled() => Addin.Run(() =>
+    {
+        var host = Addin.Start(installed: false);
+        Assert.False(host.Add("ribbon"));
+        Assert.False(host.Add("toolbar"));
+        Assert.False(host.Control("Received Email").IsAvailable);
+        Assert.Null(host.App.FindFolder("GalsaLia"));
+    });
+
+    [Fact]
+    public void StartupReadsTheDisableOptionFromTheSettingsMessage() => Addin.Run(() =>
+    {
+        var host = Addin.Start(before: app =>
+        {
+            var settings = app.CreateMail("GalsaLia Email Manager Settings Message", "", null);
+            settings.UserProperties.Add("HNDisable", OlUserPropertyType.olText).Value = "True";
+            settings.Move(app.Root.Subfolders.Add("GalsaLia"));
+        });
+        Assert.False(host.Add("ribbon"));
+        Assert.False(host.Add("menu"));
+        Assert.False(host.Control("GalsaLia", ADXRibbons.msrOutlookMailRead).Visible);
+    });
+
+    [Theory]
+    [InlineData("ribbon")]
+    [InlineData("toolbar")]
+    [InlineData("menu")]
+    public void AddsTheSelectedEmails(string button) => Addin.Run(where =>
+    {
+        var host = Addin.Start();
+        host.Execute("receive ann@example.com First");
+        host.Execute("receive bob@example.com Second");
+        host.Pump(() => host.App.Inbox.Mails.Count == 2);
+        host.Execute("select 1 2");
+        Assert.True(host.Add(where));
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "First", "Second");
+    }, button);
+
+    [Fact]
+    public void AddsTheOpenEmail() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        host.Execute("receive ann@example.com Opened");
+        host.Execute("open 1");
+        Assert.True(host.Add("inspector"));
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "Opened");
+        Assert.Single(host.App.OpenInspectors); // added from its own window, which stays open
+    });
+
+    [Fact]
+    public void AddsSentEmailToSentEmail() => Addin.Run(() =>
+    {
+        var host = Addin.Start(before: app => app.Send(app.CreateMail("Reply", "", null, new Person("ann", "ann@example.com")), fromThisOutlook: false));
+        host.Execute("folder Sent Items");
+        host.Execute("select 1");
+        Assert.True(host.Add("ribbon"));
+        Addin.AssertFiled(host, "GalsaLia/Sent Email", "Reply");
+    });
+
+    [Fact]
+    public void OptionsDialogSavesOnTheSettingsMessage() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        var opened = host.Execute("settings cMDaemon=true MDaemonDelay=2500 rgSending=2");
+        Assert.StartsWith("rgDeleting=0 rgSending=0 rgSendMethod=0", opened);
+        host.Execute("options rgDeleting=3");
+
+        var settings = host.App.FindFolder("GalsaLia").Mails.Single();
+        string Stored(string name) => (string)settings.UserProperties.Item(name)?.Value;
+        Assert.Equal(("True", "2500", "2", "3"), (Stored("HNMDaemon"), Stored("HNMDaemonDelay"), Stored("HNSendOptions"), Stored("HNDeleteOptions")));
+        var daemonTimer = (System.Windows.Forms.Timer)typeof(AddinModule).GetField("_tMDaemon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Module);
+        Assert.Equal(2500, daemonTimer.Interval); // the MDaemon delay applied
+    });
+
+    [Fact]
+    public void MenuSwitchesToItsFolders() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        string Click(string caption) { host.Execute("menu " + caption); return host.CurrentFolder.FolderPath; }
+
+        Assert.False(host.Control("Outlook Today").IsAvailable); // disabled in the module's designer code
+        Assert.Equal(host.App.FindFolder("GalsaLia/Received Email").FolderPath, Click("Received Email"));
+        Assert.Equal(host.App.FindFolder("GalsaLia/Sent Email").FolderPath, Click("Sent Email"));
+        Assert.Equal(host.App.FindFolder("GalsaLia").FolderPath, Click("GalsaLia Folder"));
+    });
+
+    [Fact]
+    public void FolderSwitchAndInspectorActivateSetTheMenuAndInspectorGroup() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        var inspectorGroup = host.Control("GalsaLia", ADXRibbons.msrOutlookMailRead);
+        host.Execute("receive ann@example.com One");
+        host.Execute("receive bob@example.com Two");
+        host.Pump(() => host.App.Inbox.Mails.Count == 2);
+        host.Execute("move 2 GalsaLia/Received Email");
+
+        host.Execute("folder GalsaLia");
+        Assert.False(host.Control("Received Email").IsAvailable);
+        host.Execute("folder GalsaLia/Received Email");
+        Assert.True(host.Control("Received Email").IsAvailable);
+        host.Execute("open 1");
+        Assert.False(inspectorGroup.Visible);
+        host.Execute("folder Inbox");
+        host.Execute("open 1");
+        Assert.True(inspectorGroup.Visible);
+    });
+
+    [Fact]
+    public void QuitShutsTheManagerDown() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        var fields = typeof(AddinModule).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).ToDictionary(f => f.Name);
+        host.Execute("quit");
+
+        Assert.Null(fields["_fList"].GetValue(host.Module)); // folder events disconnected
+        Assert.Null(typeof(AddinModule).Assembly.GetType("GalsaLia.EmailManager.OutlookApplication").GetProperty("Current", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        var mail = host.App.Receive(host.App.CreateMail("After", "", new Person("ann", "ann@example.com")));
+        host.Pump(() => false, 200);
+        Assert.Null(mail.UserProperties.Item("HNSent")); // NewMailEx no longer marks new mail
+    });
+}
+
+static class Addin
+{
+    const string PendingKey = @"Software\ixsalia\GalsaLia Email Manager\";
+    static Host current;
+    static Services.ServiceHost services;
+
+    public static int UpdateFeedReads { get; private set; }
+
+    public static void Run(Action body, string environment = "Local") => Run(body.Method, null, environment);
+
+    public static void Run(Action<string> body, string argument) => Run(body.Method, argument, "Local");
+
+    static void Run(MethodInfo body, string argument, string environment)
+    {
+        Configure(environment);
+        ADXLoader.RunInAddinDomain(OutlookHost.Program.ConfigFile, InDomain, new[] { body.DeclaringType.AssemblyQualifiedName, body.Name, argument });
+    }
+
+    // In the add-in domain: runs the body; what it throws comes back as a plain exception (xunit's don't cross domains).
+    static int InDomain(string[] args)
+    {
+        try
+        {
+            var type = Type.GetType(args[0], true);
+            var method = type.GetMethod(args[1], BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            var target = method.IsStatic ? null : type.GetField("<>9", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
+            method.Invoke(target, method.GetParameters().Length == 0 ? null : new object[] { args[2] });
+            var errors = current?.Dialogs.Where(d => d.Contains("Email Manager Error")).ToList();
+            if (errors?.Count > 0) throw new System.Exception("The add-in reported errors: " + string.Join(Environment.NewLine, errors));
+            return 0;
+        }
+        catch (System.Exception e)
+        {
+            throw new InvalidOperationException((e is TargetInvocationException ? e.InnerException : e).ToString()
+                + Environment.NewLine + "Dialogs: " + string.Join(Environment.NewLine, current?.Dialogs ?? new()));
+        }
+        finally
+        {
+            if (current is { HasQuit: false }) current.Execute("quit");
+            services?.Dispose();
+        }
+    }
+
+    /// <summary>Outlook with the add-in loaded, in on-premise mode, GalsaLia installed or not, nothing pending.</summary>
+    public static Host Start(bool installed = true, Action<OutlookApp> before = null)
+    {
+        var feed = System.Configuration.ConfigurationManager.AppSettings["AutoUpdateVersionPath"];
+        services = new Services.ServiceHost(new Uri(feed).Port);
+        services.Map("GET", "/update/version.json", _ => { UpdateFeedReads++; return Services.Response.Json(services.Data["update"].ToString()); });
+        services.Start();
+        GalsaLia.Stub.Program.Main(new[] { installed ? "--register" : "--unregister" });
+        Registry.CurrentUser.DeleteSubKeyTree(PendingKey, false);
+
+        current = new Host();
+        before?.Invoke(current.App);
+        current.Pump(() => false, 50); // Outlook's events for what was there before the add-in
+        current.Load();
+        current.Pump(() => false, 100);
+        current.Execute("folder Inbox"); // the GalsaLia menu follows the folder from the first folder switch on
+        return current;
+    }
+
+    // The add-in's configuration, written before its domain starts (Mono reads it once): on-premise, the update feed
+    // of this run's server stand-in.
+    static void Configure(string environment)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var config = XDocument.Load(OutlookHost.Program.ConfigFile);
+        void Set(string key, string value) => config.Descendants("add").Single(a => (string)a.Attribute("key") == key).SetAttributeValue("value", value);
+        Set("useCloud", "false");
+        Set("useHub", "false");
+        Set("EnvironmentType", environment);
+        Set("AutoUpdateTrack", "Live");
+        Set("AutoUpdateVersionPath", $"http://127.0.0.1:{port}/update/version.json");
+        config.Save(OutlookHost.Program.ConfigFile);
+    }
+
+    /// <summary>
+    /// The selected mails were filed: moved into the folder, saved as .msg files, entered in the registry and handed
+    /// to GalsaLia (launched with /H EMSAYSHI, the default 2-way method), whose answers the return timer takes in.
+    /// </summary>
+    public static void AssertFiled(Host host, string folder, params string[] subjects)
+    {
+        var filed = host.App.FindFolder(folder).Mails.Where(m => subjects.Contains(m.Subject)).ToList();
+        Assert.Equal(subjects.Length, filed.Count);
+        var entries = Pending().Select(e => (Id: (string)e["Original Email ID"], File: (string)e["Temp File Path"])).ToList();
+        Assert.Equal(filed.Select(m => m.EntryID).OrderBy(i => i), entries.Select(e => e.Id).OrderBy(i => i));
+        Assert.All(entries, e => Assert.Contains("Subject: ", File.ReadAllText(e.File)));
+        var answers = Path.Combine(Path.GetDirectoryName(typeof(GalsaLia.Stub.Program).Assembly.Location), "filed.txt");
+        Assert.True(host.Pump(() => File.Exists(answers) && filed.All(m => File.ReadAllText(answers).Contains(m.EntryID)), 20000), "GalsaLia did not answer");
+        Assert.True(host.Pump(() => Pending().Count == 0, 10000), "the return timer left entries pending");
+    }
+
+    // The entries waiting for GalsaLia; every key is closed again, or Mono's registry keeps serving its cached values.
+    static System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> Pending()
+    {
+        using var pending = Registry.CurrentUser.OpenSubKey(PendingKey);
+        return (pending?.GetSubKeyNames() ?? new string[0]).Select(name =>
+        {
+            using var entry = pending.OpenSubKey(name);
+            return entry.GetValueNames().ToDictionary(v => v, v => entry.GetValue(v));
+        }).ToList();
+    }
+}
