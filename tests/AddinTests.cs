@@ -102,6 +102,17 @@ public class AddinTests
     });
 
     [Fact]
+    public void AddsWithTheOriginalMethod() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        host.Execute("settings rgSendMethod=1");
+        host.Execute("receive ann@example.com Original");
+        host.Execute("select 1");
+        Assert.True(host.Add("toolbar"));
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "Original"); // GalsaLia started with /A "file"
+    });
+
+    [Fact]
     public void AddsSentEmailToSentEmail() => Addin.Run(() =>
     {
         var host = Addin.Start(before: app => app.Send(app.CreateMail("Reply", "", null, new Person("ann", "ann@example.com")), fromThisOutlook: false));
