@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,6 +12,9 @@ using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Interop.Outlook.InMemory;
 using Microsoft.Win32;
 using OutlookHost;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using Xunit;
 
 namespace GalsaLia.Tests;
@@ -183,6 +187,193 @@ public class AddinTests
         host.Pump(() => false, 200);
         Assert.Null(mail.UserProperties.Item("HNSent")); // NewMailEx no longer marks new mail
     });
+
+    [Fact]
+    public void SendPromptsAndFilesWhenTheMailLandsInSentItems() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        var logged = Addin.Logged();
+        host.Execute("answer 100");
+        Assert.Contains("Subject: Yes [Yes, No, Return to Message] -> 100", host.Execute("send ann@example.com Yes"));
+        Addin.AssertFiled(host, "GalsaLia/Sent Email", "Yes");
+        var yes = host.App.FindFolder("GalsaLia/Sent Email").Mails.Single();
+        Assert.Equal(("Y", "Y"), (yes.Property("HNSent"), yes.Property("HNDlg")));
+        host.Execute("answer 101");
+        host.Execute("send ann@example.com No");
+        host.Execute("answer 102");
+        Assert.EndsWith("send cancelled", host.Execute("send ann@example.com Return").Trim());
+        host.Execute("settings rgSending=2");
+        Assert.Equal("sent", host.Execute("send ann@example.com Never").Trim());
+        Addin.AssertFiled(host, "GalsaLia/Sent Email", "Never");
+        host.Execute("settings rgSending=3");
+        Assert.Equal("sent", host.Execute("send ann@example.com Disabled").Trim());
+        host.Execute("settings rgSending=0 cDialog=true");
+        Assert.Equal("sent", host.Execute("send ann@example.com Old").Trim());
+        host.Pump(() => false, 3000); // past the sent items timer
+
+        Assert.Equal(3, host.Dialogs.Count);
+        Assert.Equal(new[] { "No", "Disabled", "Old" }, host.App.SentItems.Mails.Select(m => m.Subject));
+        Assert.All(host.App.SentItems.Mails, m => Assert.Equal("Y", m.Property("HNDoNotFile")));
+        var reported = logged.Select(e => e.RenderMessage()).Where(m => m.StartsWith("Usage event"));
+        Assert.Equal(new[] { true, false, true, false }, reported.Select(m => m.Contains("FiledToGalsaLia: True")));
+        // The old-style dialog: Mono's MessageBox looks its owner (Outlook's window handle, wrapped) up as a WinForms control, finds none
+        var oldDialog = logged.Single(e => e.MessageTemplate.Text == "An error occurred in the item send handler").Exception;
+        Assert.Contains("MessageBoxForm..ctor", oldDialog.StackTrace);
+    });
+
+    [Fact]
+    public void DeletePromptsAfterTheDeleteTimer() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        var draft = host.App.CreateMail("Draft", "", null);
+        draft.Save();
+        foreach (var subject in new[] { "One", "Two", "Three", "Four", "Five", "Six" })
+            host.Execute("receive ann@example.com " + subject);
+        host.Execute("folder Drafts");
+        host.Execute("delete 1"); // never offered: not sent
+        host.Execute("folder Inbox");
+        host.Execute("answer 100 all");
+        foreach (var _ in "123") host.Execute("delete 1");
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "One", "Two", "Three");
+        Assert.EndsWith("Subject: One [Yes, No] -> 100 all", host.Dialogs.Single()); // one prompt for the three
+        host.Execute("settings rgDeleting=2");
+        foreach (var _ in "45") host.Execute("delete 1");
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "Four", "Five");
+        host.Execute("settings rgDeleting=3");
+        host.Execute("delete 1");
+        host.Pump(() => false, 500);
+
+        Assert.Equal(new[] { "Draft", "Six" }, host.App.DeletedItems.Mails.Select(m => m.Subject));
+        Assert.Equal(("N", null), (draft.Property("HNDlg"), host.App.DeletedItems.Mails[1].Property("HNDlg")));
+        Assert.Single(host.Dialogs);
+    });
+
+    [Fact]
+    public void MailSentFromAnotherDeviceIsPromptedInOneBatch() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        void Send(string subject) => host.App.Send(host.App.CreateMail(subject, "", null, new Person("ann", "ann@example.com")), fromThisOutlook: false);
+        host.Execute("answer 100");
+        Send("First");
+        Send("Second");
+        Addin.AssertFiled(host, "GalsaLia/Sent Email", "First", "Second");
+        Assert.Equal(2, host.Dialogs.Count(d => d.EndsWith("[Yes, No] -> 100")));
+        host.Execute("settings ScanSentEmailCheckbox=false");
+        Send("Third");
+        Assert.True(host.Pump(() => host.App.SentItems.Mails.Single().Property("HNDoNotFile") == "Y"));
+        Assert.Equal(2, host.Dialogs.Count);
+    });
+
+    [Fact]
+    public void NewMailIsMarkedNotSent() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        host.Execute("receive ann@example.com New");
+        Assert.True(host.Pump(() => host.App.Inbox.Mails.Single().Property("HNSent") == "N"));
+    });
+
+    [Fact]
+    public void MailMovedIntoTheGalsaLiaFoldersIsFiledOnce() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        foreach (var subject in new[] { "One", "Two", "Three" })
+            host.Execute("receive ann@example.com " + subject);
+        host.Pump(() => false, 100);
+        host.Execute("move 1 GalsaLia");
+        host.Execute("move 1 GalsaLia/Received Email");
+        host.Execute("move 1 GalsaLia/Sent Email");
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "One", "Two", "Three");
+        host.Execute("folder GalsaLia/Received Email");
+        host.Execute("move 1 GalsaLia/Sent Email"); // filed already: HNDlg is Y
+        host.Pump(() => false, 500);
+        Assert.Equal("", host.Execute("pending"));
+        Assert.Empty(host.Dialogs);
+    });
+
+    [Fact]
+    public void GalsaLiasAnswersAreRemovedAndACancelledFilingStopsInUpdateMessage() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        host.Execute("receive ann@example.com Filed");
+        host.Execute("receive ann@example.com Cancelled");
+        host.Execute("select 1");
+        Assert.True(host.Add("ribbon"));
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "Filed"); // answered, then removed
+        var cancel = Path.Combine(Path.GetDirectoryName(typeof(GalsaLia.Stub.Program).Assembly.Location), "cancel");
+        File.WriteAllText(cancel, "");
+        try
+        {
+            host.Execute("select 1");
+            Assert.True(host.Add("ribbon"));
+            // UpdateMessage finds the mail, counts the explorers and stops at releasing them: no COM object here
+            var stop = Assert.Throws<ArgumentException>(() => host.Pump(() => false, 10000));
+            Assert.StartsWith("  at System.Runtime.InteropServices.Marshal.ReleaseComObject", stop.StackTrace);
+            Assert.Contains("at GalsaLia.EmailManager.AddinModule.UpdateMessage", stop.StackTrace);
+        }
+        finally
+        {
+            File.Delete(cancel);
+        }
+        Assert.Contains("Return Value=HNEMRTS", host.Execute("pending")); // not removed, the return timer stopped
+        Assert.Equal("Cancelled", host.App.FindFolder("GalsaLia/Received Email").Mails[1].Subject);
+        Assert.Empty(host.Dialogs); // no Move to Inbox / Delete dialog
+    });
+
+    [Fact]
+    public void ErrorsShowTheErrorDialogWithReportErrorsFromTheFifth() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        string Error() { host.Add("ribbon"); return host.Dialogs.Last(); } // nothing selected
+        Assert.Contains("No Items Selected", Error());
+        foreach (var _ in "234") Assert.EndsWith("[Dismiss] -> 100", Error());
+        Assert.EndsWith("[Dismiss, Report Errors] -> 100", Error());
+        host.Execute("answer 101");
+        Assert.EndsWith("[Dismiss, Report Errors] -> 101", Error());
+        Assert.EndsWith("[Dismiss] -> 101", Error()); // the count started again
+        host.Dialogs.Clear();
+    });
+
+    [Fact]
+    public void OfflinePromptStoresTitleAndDescription() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        host.Execute("receive ann@example.com Q3: plan?");
+        host.Execute("select 1");
+        GalsaLia.Stub.Program.Main(new[] { "--unregister" }); // GalsaLia can't be reached
+        var timer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
+        timer.Tick += (_, _) =>
+        {
+            if (System.Windows.Forms.Application.OpenForms["TfOfflinePrompt"] is not { } prompt) return;
+            timer.Stop();
+            prompt.Controls.Find("mDesc", true)[0].Text = "Line one\r\nLine two";
+            ((System.Windows.Forms.Button)prompt.Controls.Find("btnOk", true)[0]).PerformClick();
+        };
+        Assert.True(host.Add("ribbon"));
+        timer.Dispose();
+
+        var mail = host.App.FindFolder("GalsaLia/Received Email").Mails.Single();
+        Assert.Equal(("Q3 plan", "Line one\r\nLine two"), (mail.Property("HNTitle"), mail.Property("HNDesc")));
+        Assert.Contains(mail.EntryID, host.Execute("pending")); // handed over once GalsaLia is back
+    });
+
+    [Fact]
+    public void MDaemonShowsSentItemsAfterTheDelayUntilTheMailIsFiled() => Addin.Run(() =>
+    {
+        var host = Addin.Start();
+        host.Execute("settings cMDaemon=true MDaemonDelay=200");
+        host.Execute("folder Drafts");
+        var post = host.App.Dispatch; // the mail server puts the sent mail in Sent Items a second later
+        host.App.Dispatch = a =>
+        {
+            var later = new System.Windows.Forms.Timer { Interval = 1000, Enabled = true };
+            later.Tick += (_, _) => { later.Dispose(); post(a); };
+        };
+        host.Execute("send ann@example.com Daemon");
+        host.App.Dispatch = post;
+        Assert.True(host.Pump(() => host.CurrentFolder == host.App.SentItems, 900));
+        Addin.AssertFiled(host, "GalsaLia/Sent Email", "Daemon");
+        Assert.Same(host.App.Drafts, host.CurrentFolder);
+    });
 }
 
 static class Addin
@@ -271,6 +462,7 @@ static class Addin
     /// </summary>
     public static void AssertFiled(Host host, string folder, params string[] subjects)
     {
+        host.Pump(() => host.App.FindFolder(folder).Mails.Count(m => subjects.Contains(m.Subject)) == subjects.Length);
         var filed = host.App.FindFolder(folder).Mails.Where(m => subjects.Contains(m.Subject)).ToList();
         Assert.Equal(subjects.Length, filed.Count);
         var entries = Pending().Select(e => (Id: (string)e["Original Email ID"], File: (string)e["Temp File Path"])).ToList();
@@ -279,6 +471,21 @@ static class Addin
         var answers = Path.Combine(Path.GetDirectoryName(typeof(GalsaLia.Stub.Program).Assembly.Location), "filed.txt");
         Assert.True(host.Pump(() => File.Exists(answers) && filed.All(m => File.ReadAllText(answers).Contains(m.EntryID)), 20000), "GalsaLia did not answer");
         Assert.True(host.Pump(() => Pending().Count == 0, 10000), "the return timer left entries pending");
+    }
+
+    public static string Property(this Mail mail, string name) => (string)mail.UserProperties.Item(name)?.Value;
+
+    /// <summary>From now on, the events the add-in logs at Information and above (a sink beside LogBootstrapper's file).</summary>
+    public static List<LogEvent> Logged()
+    {
+        var sink = new LogList();
+        Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Logger(Log.Logger).WriteTo.Sink(sink, LogEventLevel.Information).CreateLogger();
+        return sink;
+    }
+
+    sealed class LogList : List<LogEvent>, ILogEventSink
+    {
+        public void Emit(LogEvent e) => Add(e);
     }
 
     // The entries waiting for GalsaLia; every key is closed again, or Mono's registry keeps serving its cached values.

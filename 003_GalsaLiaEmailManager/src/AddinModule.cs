@@ -1434,9 +1434,7 @@ namespace GalsaLia.EmailManager
 
 				// Remove error reporting button if necessary
 				buttons = _errTaskDialog.Buttons;
-				// The last button is removed unconditionally, which is the appended report button
-				// when one was added above.
-				if(buttons.Length != 0)
+				if(buttons.Length > 1)
 				{
 					Array.Resize(ref buttons, buttons.Length - 1);
 				}
@@ -1604,7 +1602,7 @@ namespace GalsaLia.EmailManager
 							OutlookUtils.ReleaseCom("OnAddToFolder._mCurrent", ref this._mCurrent);
 						}
 					}
-					else if(Settings.Instance.ScanSentEmailFromExternalDevice)
+					else if(!OutlookUserProperty.HasValueTrue(addinExpressItem, "HNSent") && Settings.Instance.ScanSentEmailFromExternalDevice)
 					{
 						// Sent items that did not pass through ItemSend (HNSent not Y) are queued,
 						// and the timer is restarted so it fires 2.5 s after the last arrival and

@@ -3,8 +3,8 @@
 // whose configuration file is GalsaLia.EmailManager.dll.config beside this exe), runs the WinForms message loop
 // that the add-in's timers need, and takes typed commands on stdin as an Outlook user acts (`help` lists them).
 // Outlook's item and new-mail events are posted to the message loop, as Outlook raises them after the change.
-// Task dialogs are answered by `answer` (default: each dialog's default button) and the options dialog is filled
-// in and closed by the `settings`/`options` command. The tests drive the same Host class.
+// Task dialogs are answered by `answer` (default: each dialog's default button; "all" ticks "Do this for all") and
+// the options dialog is filled in and closed by the `settings`/`options` command. The tests drive the same Host class.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -53,6 +53,7 @@ public sealed class Host
     const string PendingKey = @"Software\ixsalia\GalsaLia Email Manager\";
     readonly Control ui = new();
     int? answer;
+    bool all;
     int printed;
 
     public Host(string userName = "Test User", string userAddress = "test.user@example.com")
@@ -63,15 +64,16 @@ public sealed class Host
         TaskDialog.Answer = d =>
         {
             var button = answer ?? d.DefaultButton;
-            Dialogs.Add($"dialog: {d.MainInstruction} | {d.Content?.Trim()} -> {button}");
-            return (button, false);
+            var check = all && !string.IsNullOrEmpty(d.VerificationText);
+            Dialogs.Add($"dialog: {d.MainInstruction} | {d.Content?.Trim()} [{string.Join(", ", d.Buttons.Select(b => b.ButtonText.Replace("&", "")))}] -> {button}{(check ? " all" : "")}");
+            return (button, check);
         };
     }
 
     public OutlookApp App { get; }
     public ADXAddinModule Module { get; private set; }
     public bool HasQuit { get; private set; }
-    /// <summary>The task dialogs the add-in showed, as answered; each command's output starts with the new ones.</summary>
+    /// <summary>The task dialogs the add-in showed, with their buttons, as answered; each command's output starts with the new ones.</summary>
     public List<string> Dialogs { get; } = new();
 
     public void Load() => Module = ADXLoader.Load(typeof(AddinModule), App);
@@ -132,7 +134,7 @@ public sealed class Host
                     foreach (var c in Controls.Where(c => c.Caption != null))
                         output.AppendLine($"{c.Caption.Replace("&", "")} [{c.GetType().Name}] {(c.IsAvailable ? "available" : "unavailable")}");
                     break;
-                case "answer": answer = rest == "default" ? null : int.Parse(rest); break;
+                case "answer": answer = words[1] == "default" ? null : int.Parse(words[1]); all = words.Contains("all"); break;
                 case "pending":
                     using (var key = Registry.CurrentUser.OpenSubKey(PendingKey))
                         foreach (var name in key?.GetSubKeyNames() ?? new string[0])
@@ -231,7 +233,7 @@ settings [name=value ...] [cancel] click Backstage Settings; set the options dia
 options [name=value ...] [cancel]  the same through the menu's Email Manager Options
 menu <caption>                     click a menu item: Outlook Today, GalsaLia Folder, Received Email, Sent Email
 controls                           the add-in's controls and whether they can be clicked
-answer <button id>|default         how task dialogs are answered from now on (e.g. 100 Yes, 101 No)
+answer <button id>|default [all]   how task dialogs are answered from now on (e.g. 100 Yes, 101 No; all: Do this for all)
 pending                            the entries waiting for GalsaLia in the registry
 wait <ms>                          let the message loop run (timers)
 quit                               Outlook closes";

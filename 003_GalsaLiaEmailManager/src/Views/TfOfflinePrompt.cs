@@ -104,6 +104,7 @@ namespace GalsaLia.EmailManager.Views {
             TitleEdit.Size = new Size(361, 20);
             TitleEdit.TabIndex = 1;
 
+            btnOk.DialogResult = DialogResult.OK;
             btnOk.Location = new Point(230, 183);
             btnOk.Name = "btnOk";
             btnOk.Size = new Size(75, 25);
