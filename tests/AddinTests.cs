@@ -193,13 +193,17 @@ static class Addin
 
     public static int UpdateFeedReads { get; private set; }
 
-    public static void Run(Action body, string environment = "Local") => Run(body.Method, null, environment);
+    /// <summary>This test's server stand-in (update feed, identity, GalsaLia Online API, upload).</summary>
+    public static Services.ServiceHost Server => services;
 
-    public static void Run(Action<string> body, string argument) => Run(body.Method, argument, "Local");
+    public static void Run(Action body, string environment = "Local", string mode = null) => Run(body.Method, null, environment, mode);
 
-    static void Run(MethodInfo body, string argument, string environment)
+    public static void Run(Action<string> body, string argument) => Run(body.Method, argument, "Local", null);
+
+    static void Run(MethodInfo body, string argument, string environment, string mode)
     {
-        Configure(environment);
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ServicesFixture).TypeHandle); // the run's credential file
+        Configure(environment, mode);
         ADXLoader.RunInAddinDomain(OutlookHost.Program.ConfigFile, InDomain, new[] { body.DeclaringType.AssemblyQualifiedName, body.Name, argument });
     }
 
@@ -228,7 +232,7 @@ static class Addin
         }
     }
 
-    /// <summary>Outlook with the add-in loaded, in on-premise mode, GalsaLia installed or not, nothing pending.</summary>
+    /// <summary>Outlook with the add-in loaded, in the mode of Run (on-premise unless named), GalsaLia installed or not, nothing pending.</summary>
     public static Host Start(bool installed = true, Action<OutlookApp> before = null)
     {
         var feed = System.Configuration.ConfigurationManager.AppSettings["AutoUpdateVersionPath"];
@@ -247,9 +251,9 @@ static class Addin
         return current;
     }
 
-    // The add-in's configuration, written before its domain starts (Mono reads it once): on-premise, the update feed
-    // of this run's server stand-in.
-    static void Configure(string environment)
+    // The add-in's configuration, written before its domain starts (Mono reads it once): on-premise, cloud or hub
+    // (mode), every server URL at this run's server stand-in.
+    static void Configure(string environment, string mode)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -257,11 +261,12 @@ static class Addin
         listener.Stop();
         var config = XDocument.Load(OutlookHost.Program.ConfigFile);
         void Set(string key, string value) => config.Descendants("add").Single(a => (string)a.Attribute("key") == key).SetAttributeValue("value", value);
-        Set("useCloud", "false");
-        Set("useHub", "false");
+        Set("useCloud", (mode == "cloud").ToString().ToLowerInvariant());
+        Set("useHub", (mode == "hub").ToString().ToLowerInvariant());
         Set("EnvironmentType", environment);
         Set("AutoUpdateTrack", "Live");
-        Set("AutoUpdateVersionPath", $"http://127.0.0.1:{port}/update/version.json");
+        foreach (var add in config.Descendants("add"))
+            add.SetAttributeValue("value", System.Text.RegularExpressions.Regex.Replace((string)add.Attribute("value"), @"127\.0\.0\.1:\d+", "127.0.0.1:" + port));
         config.Save(OutlookHost.Program.ConfigFile);
     }
 

@@ -3,8 +3,8 @@
 // whose configuration file is GalsaLia.EmailManager.dll.config beside this exe), runs the WinForms message loop
 // that the add-in's timers need, and takes typed commands on stdin as an Outlook user acts (`help` lists them).
 // Outlook's item and new-mail events are posted to the message loop, as Outlook raises them after the change.
-// Task dialogs are answered by `answer` (default: each dialog's default button) and the options dialog is filled
-// in and closed by the `settings`/`options` command. The tests drive the same Host class.
+// Task dialogs are answered by `answer` (default: each dialog's default button), message boxes by their first button,
+// and the options dialog is filled in and closed by the `settings`/`options` command. The tests drive the same Host class.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -66,12 +66,23 @@ public sealed class Host
             Dialogs.Add($"dialog: {d.MainInstruction} | {d.Content?.Trim()} -> {button}");
             return (button, false);
         };
+        // A message box (Mono's MessageBoxForm, shown modal) is answered with its first button (OK, Yes) and noted.
+        var boxes = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
+        boxes.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList())
+            {
+                object Field(string name) => box.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+                Dialogs.Add($"message: {box.Text} | {Field("msgbox_text")}");
+                ((Button[])Field("buttons"))[0].PerformClick();
+            }
+        };
     }
 
     public OutlookApp App { get; }
     public ADXAddinModule Module { get; private set; }
     public bool HasQuit { get; private set; }
-    /// <summary>The task dialogs the add-in showed, as answered; each command's output starts with the new ones.</summary>
+    /// <summary>The task dialogs and message boxes the add-in showed, as answered; each command's output starts with the new ones.</summary>
     public List<string> Dialogs { get; } = new();
 
     public void Load() => Module = ADXLoader.Load(typeof(AddinModule), App);

@@ -28,13 +28,15 @@ public class OnlineApi
         host.Map("POST", "/api/documents/*", r => Authorised(r, _ => SetStatus(r.Tail.Split('/')[0], "uploaded")));
         host.Map("DELETE", "/api/documents/*", r => Authorised(r, _ => SetStatus(r.Tail, "removed")));
         host.Map("POST", "/upload", Upload);
-        host.Map("GET", "/stub/online", _ => Response.Json(new JObject { ["documents"] = Documents, ["files"] = new JArray(Files.Keys) }.ToString()));
+        host.Map("GET", "/stub/online", _ => Response.Json(new JObject { ["documents"] = Documents, ["files"] = JObject.FromObject(Chunks) }.ToString()));
     }
 
     public JArray Documents { get; } = new();
 
-    // Uploaded files by name, chunks joined.
+    // Uploaded files by name, chunks joined, and the number of posts each came in.
     public Dictionary<string, byte[]> Files { get; } = new();
+
+    public Dictionary<string, int> Chunks { get; } = new();
 
     private JToken Data => _host.Data["online"];
 
@@ -103,6 +105,7 @@ public class OnlineApi
             if (chunks.Count == int.Parse(form.Fields["flowTotalChunks"]))
             {
                 Files[form.Fields["flowFilename"]] = chunks.Values.SelectMany(c => c).ToArray();
+                Chunks[form.Fields["flowFilename"]] = chunks.Count;
                 _chunks.Remove(id);
             }
         }

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -24,11 +23,28 @@ public class Request
 
     public NameValueCollection Query => Raw.QueryString;
 
-    public NameValueCollection Form => HttpUtility.ParseQueryString(Body ?? string.Empty);
+    // Not System.Web's HttpUtility: under Mono, System.Web puts its web configuration in place of the AppDomain's, so the
+    // add-in's appSettings would read empty while the tests run this server in the add-in's AppDomain.
+    public NameValueCollection Form
+    {
+        get
+        {
+            var form = new NameValueCollection();
+            foreach (string pair in (Body ?? string.Empty).Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = pair.Split(new[] { '=' }, 2);
+                form.Add(Decode(parts[0]), parts.Length > 1 ? Decode(parts[1]) : string.Empty);
+            }
+
+            return form;
+        }
+    }
 
     public JObject Json => string.IsNullOrWhiteSpace(Body) ? new JObject() : JObject.Parse(Body);
 
     public string Tail { get; set; }
+
+    private static string Decode(string text) => Uri.UnescapeDataString(text.Replace('+', ' '));
 
     public string Bearer => Raw.Headers["Authorization"] is { } h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h.Substring(7).Trim() : null;
 }
