@@ -193,13 +193,16 @@ static class Addin
 
     public static int UpdateFeedReads { get; private set; }
 
-    public static void Run(Action body, string environment = "Local") => Run(body.Method, null, environment);
+    /// <summary>This run's server stand-in, started by <see cref="Start"/>.</summary>
+    public static Services.ServiceHost Server => services;
 
-    public static void Run(Action<string> body, string argument) => Run(body.Method, argument, "Local");
+    public static void Run(Action body, string environment = "Local", bool hub = false) => Run(body.Method, null, environment, hub);
 
-    static void Run(MethodInfo body, string argument, string environment)
+    public static void Run(Action<string> body, string argument) => Run(body.Method, argument, "Local", false);
+
+    static void Run(MethodInfo body, string argument, string environment, bool hub)
     {
-        Configure(environment);
+        Configure(environment, hub);
         ADXLoader.RunInAddinDomain(OutlookHost.Program.ConfigFile, InDomain, new[] { body.DeclaringType.AssemblyQualifiedName, body.Name, argument });
     }
 
@@ -228,7 +231,7 @@ static class Addin
         }
     }
 
-    /// <summary>Outlook with the add-in loaded, in on-premise mode, GalsaLia installed or not, nothing pending.</summary>
+    /// <summary>Outlook with the add-in loaded, in the run's mode (on-premise or hub), GalsaLia installed or not, nothing pending.</summary>
     public static Host Start(bool installed = true, Action<OutlookApp> before = null)
     {
         var feed = System.Configuration.ConfigurationManager.AppSettings["AutoUpdateVersionPath"];
@@ -247,10 +250,11 @@ static class Addin
         return current;
     }
 
-    // The add-in's configuration, written before its domain starts (Mono reads it once): on-premise, the update feed
-    // of this run's server stand-in.
-    static void Configure(string environment)
+    // The add-in's configuration, written before its domain starts (Mono reads it once): on-premise or hub, the update
+    // feed, identity server and hub API of this run's server stand-in; the run's own credential file (ServicesFixture).
+    static void Configure(string environment, bool hub)
     {
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ServicesFixture).TypeHandle);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -258,7 +262,9 @@ static class Addin
         var config = XDocument.Load(OutlookHost.Program.ConfigFile);
         void Set(string key, string value) => config.Descendants("add").Single(a => (string)a.Attribute("key") == key).SetAttributeValue("value", value);
         Set("useCloud", "false");
-        Set("useHub", "false");
+        Set("useHub", hub ? "true" : "false");
+        Set("IdentityUrl", $"http://127.0.0.1:{port}");
+        Set("HubApiUrl", $"http://127.0.0.1:{port}/hub");
         Set("EnvironmentType", environment);
         Set("AutoUpdateTrack", "Live");
         Set("AutoUpdateVersionPath", $"http://127.0.0.1:{port}/update/version.json");

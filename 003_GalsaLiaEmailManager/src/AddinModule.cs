@@ -1002,7 +1002,7 @@ namespace GalsaLia.EmailManager
 					{
 						// The DWM attribute is chosen by Windows build; the value is 1 for the
 						// dark scheme and 0 otherwise.
-						var attribute = Environment.OSVersion.Version.Build >= 18985 ? 19 : 20;
+						var attribute = Environment.OSVersion.Version.Build >= 18985 ? 20 : 19;
 						var valueToSet = _useDarkMode ? 1 : 0;
 						DwmSetWindowAttribute(window.Handle, attribute, ref valueToSet, 4);
 					}

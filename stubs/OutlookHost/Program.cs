@@ -3,8 +3,10 @@
 // whose configuration file is GalsaLia.EmailManager.dll.config beside this exe), runs the WinForms message loop
 // that the add-in's timers need, and takes typed commands on stdin as an Outlook user acts (`help` lists them).
 // Outlook's item and new-mail events are posted to the message loop, as Outlook raises them after the change.
-// Task dialogs are answered by `answer` (default: each dialog's default button) and the options dialog is filled
-// in and closed by the `settings`/`options` command. The tests drive the same Host class.
+// Task dialogs are answered by `answer` (default: each dialog's default button), the hub's filing window by `hub`
+// (default: Skip), and the options dialog is filled in and closed by the `settings`/`options` command. Mono has no WPF:
+// the WPF stand-in (stubs/Wpf) is installed first, or the add-in's methods that name its WPF windows can't even be
+// compiled (hub and cloud sign-in among them). The tests drive the same Host class.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,6 +17,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AddinExpress.MSO;
 using GalsaLia.EmailManager;
+using GalsaLia.EmailManager.Features.DramevexAddDetails;
 using Microsoft.Office.Interop.Outlook.InMemory;
 using Microsoft.Samples;
 using Microsoft.Win32;
@@ -52,11 +55,13 @@ public sealed class Host
 {
     const string PendingKey = @"Software\ixsalia\GalsaLia Email Manager\";
     readonly Control ui = new();
+    readonly Queue<string> hubChoices = new();
     int? answer;
     int printed;
 
     public Host(string userName = "Test User", string userAddress = "test.user@example.com")
     {
+        System.Windows.StandIn.Install(); // before any method that names a WPF type is compiled
         ui.CreateControl();
         _ = ui.Handle; // also installs the WinForms synchronization context the add-in's awaits return to
         App = new OutlookApp(userName, userAddress) { Dispatch = a => ui.BeginInvoke(a) };
@@ -66,6 +71,9 @@ public sealed class Host
             Dialogs.Add($"dialog: {d.MainInstruction} | {d.Content?.Trim()} -> {button}");
             return (button, false);
         };
+        var hubUser = new System.Windows.Forms.Timer { Interval = 50 };
+        hubUser.Tick += (_, _) => AtHubWindow();
+        hubUser.Start();
     }
 
     public OutlookApp App { get; }
@@ -73,6 +81,8 @@ public sealed class Host
     public bool HasQuit { get; private set; }
     /// <summary>The task dialogs the add-in showed, as answered; each command's output starts with the new ones.</summary>
     public List<string> Dialogs { get; } = new();
+    /// <summary>The view models of the hub's filing windows that waited for the user.</summary>
+    public List<DramevexAddDetailsViewModel> HubWindows { get; } = new();
 
     public void Load() => Module = ADXLoader.Load(typeof(AddinModule), App);
     public void Post(Action action) => ui.BeginInvoke(action);
@@ -133,6 +143,7 @@ public sealed class Host
                         output.AppendLine($"{c.Caption.Replace("&", "")} [{c.GetType().Name}] {(c.IsAvailable ? "available" : "unavailable")}");
                     break;
                 case "answer": answer = rest == "default" ? null : int.Parse(rest); break;
+                case "hub": hubChoices.Enqueue(rest); break;
                 case "pending":
                     using (var key = Registry.CurrentUser.OpenSubKey(PendingKey))
                         foreach (var name in key?.GetSubKeyNames() ?? new string[0])
@@ -167,7 +178,8 @@ public sealed class Host
     /// <summary>
     /// Clicks a control that opens the options dialog, sets its controls while it is open (name=value: a check box
     /// true/false, a number box a number, a radio group the chosen suffix, e.g. rgSending=2) and presses OK, or
-    /// Cancel when "cancel" is among the values. Returns the dialog's values as it opened.
+    /// Cancel when "cancel" is among the values, or Sign Out (confirmed) when "signout" is. Returns the dialog's values as
+    /// it opened, and the Account page's user when that page shows.
     /// </summary>
     public string Options(Func<bool> click, IEnumerable<string> values)
     {
@@ -183,6 +195,7 @@ public sealed class Host
                     .Select(g => g + "=" + Find(g).Controls.OfType<RadioButton>().First(r => r.Checked).Name.Substring(g.Length))
                 .Concat(new[] { "cOfflinePrompt", "cDisableEM", "cInspector", "cDialog", "cMDaemon", "ScanSentEmailCheckbox" }.Select(n => n + "=" + ((CheckBox)Find(n)).Checked))
                 .Concat(new[] { "MDaemonDelay=" + ((NumericUpDown)Find("MDaemonDelay")).Value }));
+            if (Find("atsAccount").Parent == Find("panelBase")) shown += " | " + Find("lblDramevexUsername").Text; // the Account page, shown first
             foreach (var pair in values.Where(v => v.Contains('=')).Select(v => v.Split('=')))
             {
                 switch (Find(pair[0]))
@@ -192,12 +205,52 @@ public sealed class Host
                     case GroupBox group: ((RadioButton)group.Controls[pair[0] + pair[1]]).Checked = true; break;
                 }
             }
-            ((Button)Find(values.Contains("cancel") ? "btnCancel" : "btnOk")).PerformClick();
+            if (values.Contains("signout")) AnswerYes("Sign Out");
+            ((Button)Find(values.Contains("signout") ? "btnSignOut" : values.Contains("cancel") ? "btnCancel" : "btnOk")).PerformClick();
         };
         timer.Start();
         var clicked = click();
         timer.Dispose();
         return clicked ? shown : "not available";
+    }
+
+    // The user at the hub's filing window (DramevexAddWindow, an empty dialog through the WPF stand-in): once it waits
+    // (clients loaded, not saving), the next queued choice acts on its view model as the window's buttons do.
+    void AtHubWindow()
+    {
+        var window = Application.OpenForms.OfType<DramevexAddWindow>().FirstOrDefault(w => w.Visible);
+        if (window == null) return;
+        var control = (System.Windows.FrameworkElement)typeof(DramevexAddWindow).GetField("_control", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(window);
+        if (!(control.DataContext is DramevexAddDetailsViewModel model) || model.IsLoading || model.SaveCommand.IsExecuting) return;
+        if (!HubWindows.Contains(model)) HubWindows.Add(model);
+        var choice = hubChoices.Count > 0 ? hubChoices.Dequeue() : "skip";
+        Dialogs.Add($"hub: {model.Details.Subject} | {string.Join(", ", model.DramevexDestinations.Select(c => c.EntityName))} -> {choice}");
+        switch (choice.Split(' ')[0])
+        {
+            case "add":
+                model.SelectedDramevexClient = model.DramevexDestinations.FirstOrDefault(c => c.EntityName == choice.Substring(4));
+                model.SaveCommand.Execute(null);
+                break;
+            case "profile": model.SendToDramevexCommand.Execute(null); break;
+            case "skipall": model.SkipAllCommand.Execute(null); break;
+            case "return": model.ReturnCommand.Execute(null); break;
+            default: model.SkipCommand.Execute(null); break;
+        }
+    }
+
+    // Answers Yes to the next message box with this caption when it opens.
+    void AnswerYes(string caption)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == caption);
+            if (box == null) return;
+            timer.Dispose();
+            Dialogs.Add($"message: {caption} -> Yes");
+            box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick();
+        };
+        timer.Start();
     }
 
     void List(StringBuilder output, MailFolder folder)
@@ -229,9 +282,12 @@ add inspector                      click the Add of the active inspector
 delete <n> / move <n> <folder>     delete or move an item of the current folder
 settings [name=value ...] [cancel] click Backstage Settings; set the options dialog's controls; OK (or Cancel)
 options [name=value ...] [cancel]  the same through the menu's Email Manager Options
+settings signout / options signout the Account page's Sign Out (hub), confirmed
 menu <caption>                     click a menu item: Outlook Today, GalsaLia Folder, Received Email, Sent Email
 controls                           the add-in's controls and whether they can be clicked
 answer <button id>|default         how task dialogs are answered from now on (e.g. 100 Yes, 101 No)
+hub <choice>                       queue what the user does at the next hub filing window: add <client>,
+                                   profile, skip, skipall or return (none queued: skip)
 pending                            the entries waiting for GalsaLia in the registry
 wait <ms>                          let the message loop run (timers)
 quit                               Outlook closes";

@@ -15,16 +15,16 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        int port = (int)JObject.Parse(System.IO.File.ReadAllText(ServiceHost.DefaultDataFile))["port"];
         if (args.Length > 0 && args[0] == "store-token")
         {
-            var host = new ServiceHost(0);
+            var host = new ServiceHost(port); // not started: its token issuer signs the token
             StoreSignIn(host, args.Length > 1 ? args[1] : "GalsaLiaX_Email_Manager", args.Length > 2 ? args[2] : "galsalia-email-manager");
             Console.WriteLine("Stored a refresh token for " + host.Data["identity"]["user"]["email"]);
             return 0;
         }
 
-        int port = args.Length > 0 ? int.Parse(args[0]) : (int)JObject.Parse(System.IO.File.ReadAllText(ServiceHost.DefaultDataFile))["port"];
-        using ServiceHost server = new ServiceHost(port, args.Length > 1 ? args[1] : null).Start();
+        using ServiceHost server = new ServiceHost(args.Length > 0 ? int.Parse(args[0]) : port, args.Length > 1 ? args[1] : null).Start();
         Console.WriteLine("Services listening on " + server.BaseUrl);
         Thread.Sleep(Timeout.Infinite);
         return 0;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -24,13 +23,29 @@ public class Request
 
     public NameValueCollection Query => Raw.QueryString;
 
-    public NameValueCollection Form => HttpUtility.ParseQueryString(Body ?? string.Empty);
+    // Parsed here, not by System.Web's HttpUtility: loading that under Mono switches the AppDomain's configuration to
+    // the web one, and the tests run this server in the add-in's domain, whose AppSettings would then read empty.
+    public NameValueCollection Form
+    {
+        get
+        {
+            var form = new NameValueCollection();
+            foreach (string[] pair in (Body ?? string.Empty).Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(new[] { '=' }, 2)))
+            {
+                form.Add(Decode(pair[0]), pair.Length > 1 ? Decode(pair[1]) : string.Empty);
+            }
+
+            return form;
+        }
+    }
 
     public JObject Json => string.IsNullOrWhiteSpace(Body) ? new JObject() : JObject.Parse(Body);
 
     public string Tail { get; set; }
 
     public string Bearer => Raw.Headers["Authorization"] is { } h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h.Substring(7).Trim() : null;
+
+    private static string Decode(string value) => Uri.UnescapeDataString(value.Replace('+', ' '));
 }
 
 public class Response
