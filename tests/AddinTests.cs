@@ -205,7 +205,7 @@ public class AddinTests
         host.Execute("settings rgSending=2");
         Assert.Equal("sent", host.Execute("send ann@example.com Never").Trim());
         Addin.AssertFiled(host, "GalsaLia/Sent Email", "Never");
-        host.Execute("settings rgSending=3");
+        host.Execute("settings rgSending=3 ScanSentEmailCheckbox=false"); // else Sent Items prompts for it as sent from another device
         Assert.Equal("sent", host.Execute("send ann@example.com Disabled").Trim());
         host.Execute("settings rgSending=0 cDialog=true");
         Assert.Equal("sent", host.Execute("send ann@example.com Old").Trim());
@@ -446,6 +446,7 @@ static class Addin
     // (mode), every server URL at this run's server stand-in.
     static void Configure(string environment, string mode)
     {
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ServicesFixture).TypeHandle);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;

@@ -155,7 +155,6 @@ static class Cloud
     /// <summary>Cloud startup with the user's earlier sign-in stored; the servers' data changed first when asked.</summary>
     public static Host Start(Action<JObject> data = null) => Addin.Start(before: _ =>
     {
-        AppDomain.CurrentDomain.AssemblyResolve += (_, e) => new AssemblyName(e.Name).Name == "PresentationFramework" ? typeof(System.Windows.MessageBox).Assembly : null;
         Services.Program.StoreSignIn(Addin.Server, "GalsaLiaX_Email_Manager", "galsalia-email-manager");
         data?.Invoke(Addin.Server.Data);
     }).Started();

@@ -1602,7 +1602,7 @@ namespace GalsaLia.EmailManager
 							OutlookUtils.ReleaseCom("OnAddToFolder._mCurrent", ref this._mCurrent);
 						}
 					}
-					else if(!OutlookUserProperty.HasValueTrue(addinExpressItem, "HNSent") && Settings.Instance.ScanSentEmailFromExternalDevice)
+					else if(Settings.Instance.ScanSentEmailFromExternalDevice)
 					{
 						// Sent items that did not pass through ItemSend (HNSent not Y) are queued,
 						// and the timer is restarted so it fires 2.5 s after the last arrival and
