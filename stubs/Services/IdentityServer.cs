@@ -51,7 +51,11 @@ public class IdentityServer
 
     private Response Jwks()
     {
-        RSAParameters key = _host.Tokens.Rsa.ExportParameters(false);
+        RSAParameters key;
+        lock (_host.Tokens.Rsa)
+        {
+            key = _host.Tokens.Rsa.ExportParameters(false);
+        }
         return Response.Json(new JObject
         {
             ["keys"] = new JArray(new JObject

@@ -16,6 +16,8 @@ public class TokenIssuer
         _secret = Encoding.UTF8.GetBytes(secret);
     }
 
+    // Every use of the key (sign, verify, the JWKS export) locks it: under Mono, uses from several request threads at once
+    // sometimes yield a bad signature.
     public RSACryptoServiceProvider Rsa { get; } = new(2048);
 
     public string KeyId => "stand-in-key";
@@ -23,7 +25,7 @@ public class TokenIssuer
     public static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
     public string SignRs256(JObject claims) =>
-        Sign(new JObject { ["alg"] = "RS256", ["typ"] = "JWT", ["kid"] = KeyId }, claims, data => Rsa.SignData(data, "SHA256"));
+        Sign(new JObject { ["alg"] = "RS256", ["typ"] = "JWT", ["kid"] = KeyId }, claims, data => { lock (Rsa) return Rsa.SignData(data, "SHA256"); });
 
     public string SignHs256(JObject claims, byte[] key = null) =>
         Sign(new JObject { ["alg"] = "HS256", ["typ"] = "JWT" }, claims, data => new HMACSHA256(key ?? _secret).ComputeHash(data));
@@ -40,9 +42,13 @@ public class TokenIssuer
         byte[] data = Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]);
         byte[] signature = Base64UrlDecode(parts[2]);
         JObject header = JObject.Parse(Encoding.UTF8.GetString(Base64UrlDecode(parts[0])));
-        bool valid = (string)header["alg"] == "RS256"
-            ? Rsa.VerifyData(data, "SHA256", signature)
-            : Convert.ToBase64String(new HMACSHA256(key ?? _secret).ComputeHash(data)) == Convert.ToBase64String(signature);
+        bool valid;
+        lock (Rsa)
+        {
+            valid = (string)header["alg"] == "RS256"
+                ? Rsa.VerifyData(data, "SHA256", signature)
+                : Convert.ToBase64String(new HMACSHA256(key ?? _secret).ComputeHash(data)) == Convert.ToBase64String(signature);
+        }
         JObject claims = JObject.Parse(Encoding.UTF8.GetString(Base64UrlDecode(parts[1])));
         return valid && (long?)claims["exp"] > Now ? claims : null;
     }
