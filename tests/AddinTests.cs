@@ -106,14 +106,23 @@ public class AddinTests
     });
 
     [Fact]
-    public void AddsWithTheOriginalMethod() => Addin.Run(() =>
+    public void AddsWithTheOriginalMethodAndTakesInTheAnswerGivenAfterTheFirstLook() => Addin.Run(() =>
     {
         var host = Addin.Start();
-        host.Execute("settings rgSendMethod=1");
+        host.Execute("settings rgSendMethod=1 MDaemonDelay=1600"); // choosing the original method alone leaves the dialog clean
         host.Execute("receive ann@example.com Original");
         host.Execute("select 1");
-        Assert.True(host.Add("toolbar"));
-        Addin.AssertFiled(host, "GalsaLia/Received Email", "Original"); // GalsaLia started with /A "file"
+        Assert.True(host.Add("toolbar")); // GalsaLia started with /A "file"; its entry is looked at at once, before the answer
+        Assert.True(host.Pump(() => host.App.FindFolder("GalsaLia/Received Email").Mails.Count == 1));
+        var id = host.App.FindFolder("GalsaLia/Received Email").Mails.Single().EntryID;
+        var answers = Path.Combine(Path.GetDirectoryName(typeof(GalsaLia.Stub.Program).Assembly.Location), "filed.txt");
+        Assert.True(host.Pump(() => File.Exists(answers) && File.ReadAllText(answers).Contains(id), 20000), "GalsaLia did not answer");
+        // Only the list of entries is read here: opening an entry in this domain would show the add-in its new values
+        Assert.True(host.Pump(() =>
+        {
+            using var pending = Registry.CurrentUser.OpenSubKey(Addin.PendingKey);
+            return pending.GetSubKeyNames().Length == 0;
+        }), "the answer was not taken in");
     });
 
     [Fact]
@@ -378,7 +387,7 @@ public class AddinTests
 
 static class Addin
 {
-    const string PendingKey = @"Software\ixsalia\GalsaLia Email Manager\";
+    public const string PendingKey = @"Software\ixsalia\GalsaLia Email Manager\";
     static Host current;
     static Services.ServiceHost services;
 

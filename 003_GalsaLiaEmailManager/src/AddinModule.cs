@@ -767,6 +767,10 @@ namespace GalsaLia.EmailManager
 							file.Close();
 							pendingPathKey.DeleteSubKey(path);
 						}
+						else
+						{
+							file.Close();
+						}
 					}
 				}
 				finally
