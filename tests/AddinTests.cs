@@ -48,12 +48,17 @@ public class AddinTests
     });
 
     [Fact]
-    public void StartupChecksForUpdatesWhenNotLocal() => Addin.Run(() =>
+    public void StartupDownloadsAndStartsTheNewerInstallerWhenNotLocal() => Addin.Run(() =>
     {
+        var ini = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(typeof(GalsaLia.Stub.Program).Assembly.Location), "GALSALIA.INI"));
+        var installed = Path.Combine(ini.Single(l => l.StartsWith("TempInstallPath=")).Substring("TempInstallPath=".Length), "installed.txt");
+        File.Delete(installed);
         var host = Addin.Start();
-        Assert.True(host.Pump(() => Addin.UpdateFeedReads == 2), "the update check did not read the feed");
+        Assert.True(host.Pump(() => File.Exists(installed), 20000), "no installer was started in the temp install path");
+        Assert.Equal("/quiet", File.ReadAllText(installed).Trim()); // the Beta track's runParams
+        Assert.Equal(2, Addin.UpdateFeedReads);
         Assert.True(host.Control("Received Email").IsAvailable);
-    }, environment: "Test");
+    }, environment: "Test", track: "Beta");
 
     [Fact]
     public void StartupDisablesTheManagerWhenGalsaLiaIsNotInstalled() => Addin.Run(() =>
@@ -396,14 +401,14 @@ static class Addin
     /// <summary>This test's server stand-in (update feed, identity, GalsaLia Online API, upload).</summary>
     public static Services.ServiceHost Server => services;
 
-    public static void Run(Action body, string environment = "Local", string mode = null) => Run(body.Method, null, environment, mode);
+    public static void Run(Action body, string environment = "Local", string mode = null, string track = "Live") => Run(body.Method, null, environment, mode, track);
 
-    public static void Run(Action<string> body, string argument) => Run(body.Method, argument, "Local", null);
+    public static void Run(Action<string> body, string argument) => Run(body.Method, argument, "Local", null, "Live");
 
-    static void Run(MethodInfo body, string argument, string environment, string mode)
+    static void Run(MethodInfo body, string argument, string environment, string mode, string track)
     {
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ServicesFixture).TypeHandle); // the run's credential file
-        Configure(environment, mode);
+        Configure(environment, mode, track);
         ADXLoader.RunInAddinDomain(OutlookHost.Program.ConfigFile, InDomain, new[] { body.DeclaringType.AssemblyQualifiedName, body.Name, argument });
     }
 
@@ -453,7 +458,7 @@ static class Addin
 
     // The add-in's configuration, written before its domain starts (Mono reads it once): on-premise, cloud or hub
     // (mode), every server URL at this run's server stand-in.
-    static void Configure(string environment, string mode)
+    static void Configure(string environment, string mode, string track)
     {
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ServicesFixture).TypeHandle);
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -465,7 +470,7 @@ static class Addin
         Set("useCloud", (mode == "cloud").ToString().ToLowerInvariant());
         Set("useHub", (mode == "hub").ToString().ToLowerInvariant());
         Set("EnvironmentType", environment);
-        Set("AutoUpdateTrack", "Live");
+        Set("AutoUpdateTrack", track);
         foreach (var add in config.Descendants("add"))
             add.SetAttributeValue("value", System.Text.RegularExpressions.Regex.Replace((string)add.Attribute("value"), @"127\.0\.0\.1:\d+", "127.0.0.1:" + port));
         config.Save(OutlookHost.Program.ConfigFile);

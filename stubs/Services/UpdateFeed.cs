@@ -1,4 +1,6 @@
-// Part of the server stand-in: the update and feature-flag JSON, keyed by track (version, url, runParams, IdentityEnabled).
+// Part of the server stand-in: the update and feature-flag JSON, keyed by track (version, url, runParams, IdentityEnabled),
+// and the installer at the Beta track's url: the installer stand-in (stubs/Installer).
+using System.IO;
 using Newtonsoft.Json.Linq;
 
 namespace Services;
@@ -20,5 +22,7 @@ public class UpdateFeed
 
             return Response.Json(feed.ToString());
         });
+        host.Map("GET", "/update/installer.exe", _ =>
+            new Response { ContentType = "application/octet-stream", Body = File.ReadAllBytes(typeof(Installer.Program).Assembly.Location) });
     }
 }
