@@ -1,5 +1,7 @@
 using System;
+using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using IxsaLia.Identity.DesktopClientCore;
 using IxsaLia.Login;
@@ -51,6 +53,11 @@ public class AuthClientTests
         Credential renewed = CredentialManager.ReadCredential("AuthStored");
         Assert.Equal("test.user@example.com", renewed.UserName);
         Assert.NotEqual(stored, renewed.Password);
+
+        // An access token that expired two minutes ago is refreshed, not handed out again.
+        string expired = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(expires: DateTime.UtcNow.AddMinutes(-2), notBefore: DateTime.UtcNow.AddMinutes(-62)));
+        typeof(AuthClient).GetField("_accessToken", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, expired);
+        Assert.NotEqual(expired, (await client.GetTokenAsync()).AccessToken);
     }
 
     [Fact]
@@ -65,6 +72,13 @@ public class AuthClientTests
 
         Assert.Null(CredentialManager.ReadCredential("AuthLogout"));
         Assert.False((await new AuthClient(_services.BaseUrl, "test-client", Scope, "AuthLogout", true).AttemptLoginAsync()).IsLoggedIn);
+
+        // Single sign-out with no identity token yet: it is refreshed from the stored token first and sent as the hint,
+        // which takes the browser step through the login box.
+        Services.Program.StoreSignIn(_services.Host, "AuthLogout", "test-client");
+        Exception browser = await Record.ExceptionAsync(() => new AuthClient(_services.BaseUrl, "test-client", Scope, "AuthLogout", true).LogoutAsync(true));
+        Assert.Contains("LoginMessageBox.PerformLogoutAsync", browser.StackTrace);
+        Assert.Null(CredentialManager.ReadCredential("AuthLogout"));
     }
 }
 
@@ -105,6 +119,10 @@ public class LoginClientTests
 
         Assert.False(client.LoggedIn);
         Assert.False(await Client("LoginRight").AttemptLoginAsync());
+
+        var notStored = new LoginClient("test-client", "Username-Password", "LoginNotStored", Secret, false, _services.BaseUrl);
+        Assert.True(await notStored.LoginAsync("test.user@example.com", "Passw0rd!"));
+        Assert.Null(CredentialManager.ReadCredential("LoginNotStored"));
     }
 
     [Fact]
@@ -133,8 +151,11 @@ public class LoginClientTests
 
         string token = await client.GetDelegatedTokenAsync("other-app");
 
-        var jwt = new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(token);
+        var jwt = new JwtSecurityTokenHandler().ReadJwtToken(token);
         Assert.Equal("other-app", jwt.Audiences.Single());
         Assert.Equal("test.user@example.com", jwt.Claims.Single(c => c.Type == "email").Value);
+
+        client.Logout();
+        await Assert.ThrowsAsync<ArgumentException>(() => client.GetDelegatedTokenAsync("other-app"));
     }
 }

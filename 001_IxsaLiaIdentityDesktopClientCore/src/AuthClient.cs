@@ -226,7 +226,7 @@ public class AuthClient
         {
             DateTime expiration = new JwtSecurityTokenHandler().ReadJwtToken(token).ValidTo;
             DateTime now = DateTime.UtcNow;
-            return expiration < now.AddMinutes(-5);
+            return expiration < now.AddMinutes(5);
         }
         catch (Exception e)
         {
@@ -237,8 +237,6 @@ public class AuthClient
 
     public async Task LogoutAsync(bool isSingleSignOut = false)
     {
-        ClearStoredToken();
-
         LogoutRequest request;
 
         if (isSingleSignOut)
@@ -254,6 +252,8 @@ public class AuthClient
         {
             request = new LogoutRequest();
         }
+
+        ClearStoredToken();
 
         await _tokenClient.LogoutAsync(request);
     }

@@ -34,6 +34,8 @@ public sealed class LoginMessageBox : Form
 
     private ManualResetEvent _waiter;
 
+    private Exception _error;
+
     public BrowserResult Result;
 
     private readonly CancellationTokenSource _cancellationTokenSource = new();
@@ -119,6 +121,11 @@ public sealed class LoginMessageBox : Form
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
+                if (_error != null)
+                {
+                    throw _error;
+                }
+
                 _waiter.Dispose();
                 _waiter = null;
 
@@ -196,6 +203,11 @@ public sealed class LoginMessageBox : Form
                     cancellationToken.ThrowIfCancellationRequested();
                 }
 
+                if (_error != null)
+                {
+                    throw _error;
+                }
+
                 _waiter.Dispose();
                 _waiter = null;
 
@@ -251,6 +263,12 @@ public sealed class LoginMessageBox : Form
         {
             // This is needed because the listener is disposed when the login cancels.
         }
+        catch (Exception e)
+        {
+            // The server redirected back with an error: the waiting login or logout ends with it.
+            _error = e;
+            _waiter.Set();
+        }
     }
 
     private async Task SendResponseAsync(
@@ -259,11 +277,11 @@ public sealed class LoginMessageBox : Form
         CancellationToken cancellationToken)
     {
         var buffer = Encoding.UTF8.GetBytes(responseString);
+        response.StatusCode = (int)HttpStatusCode.OK;
+        response.ContentType = "text/html";
         response.ContentLength64 = buffer.Length;
         var output = response.OutputStream;
         await output.WriteAsync(buffer, 0, buffer.Length, cancellationToken);
-        response.StatusCode = (int)HttpStatusCode.OK;
-        response.ContentType = "text/html";
         output.Close();
     }
 

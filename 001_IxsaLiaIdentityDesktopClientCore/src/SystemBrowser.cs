@@ -30,11 +30,18 @@ internal class SystemBrowser : IBrowser
             if (options.StartUrl.Contains("id_token"))
             {
                 // The user signing out is via the client
-                return await loginMessageBox.PerformLogoutAsync(options, RedirectUri, _responseHtml);
+                try
+                {
+                    return await loginMessageBox.PerformLogoutAsync(options, RedirectUri, _responseHtml);
+                }
+                finally
+                {
+                    loginMessageBox.Destroy();
+                }
             }
 
             // The user signing out is via our authserver
-            Process.Start(options.StartUrl);
+            Process.Start(new ProcessStartInfo { UseShellExecute = true, FileName = options.StartUrl });
             loginMessageBox.Destroy();
             return new BrowserResult { ResultType = BrowserResultType.Success, Response = "Success" };
         }
@@ -42,9 +49,14 @@ internal class SystemBrowser : IBrowser
         Task task = Task.Run(() => loginMessageBox.PerformLoginAsync(options, RedirectUri, _responseHtml), cancellationToken);
         loginMessageBox.ShowDialog();
 
-        await task;
-        BrowserResult result = loginMessageBox.Result;
-        loginMessageBox.Destroy();
-        return result;
+        try
+        {
+            await task;
+            return loginMessageBox.Result;
+        }
+        finally
+        {
+            loginMessageBox.Destroy();
+        }
     }
 }

@@ -101,7 +101,7 @@ namespace IxsaLia.Login
 
             try
             {
-                SaveTokenAndUpdateCredentialManager(result, true);
+                SaveTokenAndUpdateCredentialManager(result, _storeToken);
                 return LoggedIn;
             }
             catch
@@ -210,7 +210,8 @@ namespace IxsaLia.Login
                 api_type = "app",
             };
 
-            delegatedToken = (await GetJTokenFromService(requestObject, this._baseUrl + "/delegation").ConfigureAwait(false)).Value<string>("id_token");
+            delegatedToken = (await GetJTokenFromService(requestObject, this._baseUrl + "/delegation").ConfigureAwait(false))?.Value<string>("id_token")
+                ?? throw new InvalidOperationException("No delegated token returned for " + targetAppId + ".");
 
             //Remove any current
             _delegatedTokens.Remove(targetAppId);
@@ -224,6 +225,7 @@ namespace IxsaLia.Login
         {
             ClearStoredToken();
             ClearUserDetails();
+            _delegatedTokens.Clear();
         }
 
         /// <summary>
