@@ -114,7 +114,7 @@ public class AddinTests
     public void AddsWithTheOriginalMethodAndTakesInTheAnswerGivenAfterTheFirstLook() => Addin.Run(() =>
     {
         var host = Addin.Start();
-        host.Execute("settings rgSendMethod=1 MDaemonDelay=1600"); // choosing the original method alone leaves the dialog clean
+        host.Execute("settings rgSendMethod=1");
         host.Execute("receive ann@example.com Original");
         host.Execute("select 1");
         Assert.True(host.Add("toolbar")); // GalsaLia started with /A "file"; its entry is looked at at once, before the answer
@@ -153,6 +153,9 @@ public class AddinTests
         Assert.Equal(("True", "2500", "2", "3"), (Stored("HNMDaemon"), Stored("HNMDaemonDelay"), Stored("HNSendOptions"), Stored("HNDeleteOptions")));
         var daemonTimer = (System.Windows.Forms.Timer)typeof(AddinModule).GetField("_tMDaemon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Module);
         Assert.Equal(2500, daemonTimer.Interval); // the MDaemon delay applied
+        host.Execute("settings rgSendMethod=1"); // each alone is saved too
+        host.Execute("options cInspector=true");
+        Assert.Equal(("1", "True"), (Stored("HNSendMethod"), Stored("HNDisableInspec")));
     });
 
     [Fact]
@@ -260,6 +263,18 @@ public class AddinTests
         Assert.Equal(new[] { "Draft", "Six" }, host.App.DeletedItems.Mails.Select(m => m.Subject));
         Assert.Equal(("N", null), (draft.Property("HNDlg"), host.App.DeletedItems.Mails[1].Property("HNDlg")));
         Assert.Single(host.Dialogs);
+
+        // A prompt that fails (the old-style dialog can't be shown here) leaves later deletions prompting.
+        host.Execute("receive ann@example.com Seven");
+        host.Execute("receive ann@example.com Eight");
+        host.Execute("settings rgDeleting=0 cDialog=true");
+        host.Execute("delete 1");
+        Assert.True(host.Pump(() => host.Dialogs.Count == 2));
+        Assert.Contains("Email Manager Error", host.Dialogs[1]);
+        host.Execute("settings cDialog=false");
+        host.Execute("delete 1");
+        Addin.AssertFiled(host, "GalsaLia/Received Email", "Eight");
+        host.Dialogs.Clear();
     });
 
     [Fact]

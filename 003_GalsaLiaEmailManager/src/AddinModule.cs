@@ -490,9 +490,9 @@ namespace GalsaLia.EmailManager
 						sGalsaLiaExePath, _sParameters, null, ShowCommands.SW_SHOWNORMAL);
 					// ShellExecute returns a value of 32 or less on failure, per the Win32
 					// contract.
-					if(iResult.ToInt32() < 32)
+					if(iResult.ToInt32() <= 32)
 					{
-						Log.Debug(" AddtoHN. ShellExecute 2. iResult < 32");
+						Log.Debug(" AddtoHN. ShellExecute 2. iResult <= 32");
 						throw new EGalsaLiaException($"Error Code {iResult} - {new System.ComponentModel.Win32Exception().Message}");
 					}
 					success = true;
@@ -532,7 +532,13 @@ namespace GalsaLia.EmailManager
 				// which callers treat as No.
 				if((Settings.Instance.Delete == 3 && cType == 'D')
 					|| (Settings.Instance.Send == 3 && cType == 'S'))
+				{
+					if(targetWindow != null)
+					{
+						Marshal.ReleaseComObject(targetWindow);
+					}
 					return iResult;
+				}
 
 				_hnTaskDialog.MainInstruction = @"Add this email to GalsaLia?";
 				_hnTaskDialog.Content = GetEmailDescription(iMail);
@@ -1006,7 +1012,7 @@ namespace GalsaLia.EmailManager
 					{
 						// The DWM attribute is chosen by Windows build; the value is 1 for the
 						// dark scheme and 0 otherwise.
-						var attribute = Environment.OSVersion.Version.Build >= 18985 ? 19 : 20;
+						var attribute = Environment.OSVersion.Version.Build >= 18985 ? 20 : 19;
 						var valueToSet = _useDarkMode ? 1 : 0;
 						DwmSetWindowAttribute(window.Handle, attribute, ref valueToSet, 4);
 					}
@@ -1254,9 +1260,10 @@ namespace GalsaLia.EmailManager
 									@"No GalsaLia Online subscription found", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 								Log.Warning(ex, $"Could not authenticate user {AppState.DramevexUserName} with HNO, the user is most likely not a valid HNO user.");
 								// A signed-in user without an online subscription is logged out
-								// and the add-in is disabled, but startup continues below.
+								// and the add-in is disabled, and startup ends here.
 								await AppState.LogOutAsync();
 								DisableEmailManager();
+								return;
 							}
 						}
 
@@ -1878,8 +1885,7 @@ namespace GalsaLia.EmailManager
 			{
 				_tDelete.Enabled = false;
 				// Raised while the queue drains so OnAddToFolder only appends IDs and does not
-				// re-arm _tDelete; if an exception escapes the loop, the flag stays true and
-				// OnAddToFolder stops re-enabling the timer.
+				// re-arm _tDelete; it is cleared in finally, even if an exception escapes the loop.
 				_bDeleteTimerRunning = true;
 
 				var iPtr = 0;
@@ -1993,12 +1999,6 @@ namespace GalsaLia.EmailManager
 					iPtr++;
 					OutlookUtils.ReleaseCom("DeleteTimer.item", ref iMail);
 				}
-
-				// Clear message queue
-				_deletedMailItemCollection.Clear();
-				// Reset here so the next batch starts prompting again.
-				_bDoAll = false;
-				_bDeleteTimerRunning = false;
 			}
 			catch(Exception ex)
 			{
@@ -2007,6 +2007,14 @@ namespace GalsaLia.EmailManager
 				{
 					AdxComAddInModuleError(new ADXErrorEventArgs(ex));
 				}
+			}
+			finally
+			{
+				// Clear message queue
+				_deletedMailItemCollection.Clear();
+				// Reset here so the next batch starts prompting again.
+				_bDoAll = false;
+				_bDeleteTimerRunning = false;
 			}
 		}
 
@@ -2039,6 +2047,7 @@ namespace GalsaLia.EmailManager
 			{
 				_tReturnTimer.Enabled = true;
 			}
+			pendingFolder.Close();
 		}
 
 		#endregion Timer Tick Events

@@ -20,6 +20,7 @@ namespace GalsaLia.EmailManager.Common
                 if (rkBFGalsaLiaShellKey != null)
                 {
                     sGalsaLiaPath = ((string)rkBFGalsaLiaShellKey.GetValue("", ""));
+                    rkBFGalsaLiaShellKey.Close();
                 }
 
                 if (sGalsaLiaPath != null)

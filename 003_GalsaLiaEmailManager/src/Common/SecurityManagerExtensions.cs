@@ -5,14 +5,19 @@ namespace GalsaLia.EmailManager.Common
     public static class SecurityManagerExtensions
     {
         /// <summary>
-        /// If the callback throws, the warnings stay disabled, because there is no try/finally
-        /// here.
+        /// The warnings are enabled again even if the callback throws.
         /// </summary>
         public static void DisableWarnings(this SecurityManager securityManager, System.Action callback)
         {
             securityManager.DisableOOMWarnings = true;
-            callback.Invoke();
-            securityManager.DisableOOMWarnings = false;
+            try
+            {
+                callback.Invoke();
+            }
+            finally
+            {
+                securityManager.DisableOOMWarnings = false;
+            }
         }
     }
 }

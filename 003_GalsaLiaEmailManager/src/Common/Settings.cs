@@ -86,8 +86,9 @@ namespace GalsaLia.EmailManager.Common
             System.Runtime.InteropServices.Marshal.ReleaseComObject(itm);
           }
         }
-        // If no item with the settings subject exists, a new one is created.
-        return CreateSettingsMessage(galsaLiaFolder);
+        // If no item with the settings subject exists, a new one is created; without the folder
+        // there is none.
+        return galsaLiaFolder != null ? CreateSettingsMessage(galsaLiaFolder) : null;
       }
       finally
       {

@@ -20,6 +20,7 @@ namespace GalsaLia.EmailManager.Common
                 if (rk != null)
                 {
                     productType = (string)rk.GetValue("ProductType", string.Empty);
+                    rk.Close();
                 }
             }
             catch (Exception ex)

@@ -93,7 +93,7 @@ namespace GalsaLia.EmailManager.Views
 			{
 				case TfOptionsPage.Account:
 					atsAccount.Parent = panelBase;
-					atsGeneral.Parent = tabPageAccount;
+					atsGeneral.Parent = tabPageGeneral;
 					atsSupport.Parent = tabPageSupport;
 					break;
 				case TfOptionsPage.General:
@@ -140,7 +140,8 @@ namespace GalsaLia.EmailManager.Views
 		}
 		
 		/// <summary>
-		/// Also handles MDaemonDelay.ValueChanged, so any delay change marks the form dirty.
+		/// Also handles MDaemonDelay.ValueChanged and the cDisableEM, cInspector and cDialog check
+		/// boxes, so any change of these marks the form dirty.
 		/// </summary>
 		void cOfflinePromptClick(object sender, EventArgs e)
 		{
@@ -243,6 +244,7 @@ namespace GalsaLia.EmailManager.Views
 			{
 				if (!bDontDirty)
 				{
+					SetDirty();
 				}
 			}
 			else
@@ -669,6 +671,7 @@ namespace GalsaLia.EmailManager.Views
 			this.cDialog.TabIndex = 3;
 			this.cDialog.Text = "Use XP-Style Dialog (not recommended)";
 			this.cDialog.UseVisualStyleBackColor = true;
+			this.cDialog.CheckedChanged += new System.EventHandler(this.cOfflinePromptClick);
 			// 
 			// cInspector
 			// 
@@ -680,6 +683,7 @@ namespace GalsaLia.EmailManager.Views
 			this.cInspector.TabIndex = 2;
 			this.cInspector.Text = "Disable Outlook Window Identification (not recommended)";
 			this.cInspector.UseVisualStyleBackColor = true;
+			this.cInspector.CheckedChanged += new System.EventHandler(this.cOfflinePromptClick);
 			// 
 			// cDisableEM
 			// 
@@ -691,6 +695,7 @@ namespace GalsaLia.EmailManager.Views
 			this.cDisableEM.TabIndex = 1;
 			this.cDisableEM.Text = "Disable Email Manager on this Profile";
 			this.cDisableEM.UseVisualStyleBackColor = true;
+			this.cDisableEM.CheckedChanged += new System.EventHandler(this.cOfflinePromptClick);
 			// 
 			// rgSendMethod
 			// 
@@ -850,7 +855,8 @@ namespace GalsaLia.EmailManager.Views
 
 		private void SettingsList_DrawItem(object sender, DrawItemEventArgs e)
 		{
-			e.Graphics.FillRectangle((e.State & DrawItemState.Selected) == DrawItemState.Selected ? new SolidBrush(Color.FromArgb(12, 158, 255)) : new SolidBrush(Color.White), e.Bounds);
+			using (var back = new SolidBrush((e.State & DrawItemState.Selected) == DrawItemState.Selected ? Color.FromArgb(12, 158, 255) : Color.White))
+				e.Graphics.FillRectangle(back, e.Bounds);
 			Brush brush = Brushes.Black;
 			var item = SettingsList.Items[e.Index];
 			SizeF sz = e.Graphics.MeasureString(item.ToString(), e.Font);

@@ -182,7 +182,8 @@ namespace GalsaLia.EmailManager.Features.DramevexAddDetails
             catch
             {
                 // The owner form is created TopMost so the message appears above Outlook.
-                MessageBox.Show(new Form { TopMost = true }, "Failed to communicate with GalsaLia API.\n\nPlease contact your GalsaLia Administrator.", "Login", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                using (var owner = new Form { TopMost = true })
+                    MessageBox.Show(owner, "Failed to communicate with GalsaLia API.\n\nPlease contact your GalsaLia Administrator.", "Login", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
             finally
             {

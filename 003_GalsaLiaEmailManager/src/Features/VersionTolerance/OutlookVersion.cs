@@ -13,7 +13,7 @@ namespace GalsaLia.EmailManager.Features.VersionTolerance
 		public static Func<int> DefaultGetter = () =>
 		{
 			var version = 0;
-			int.TryParse(OutlookApplication.Current.Version, out version);
+			int.TryParse(OutlookApplication.Current.Version.Split('.')[0], out version);
 
 			if (version <= 0)
 			{
