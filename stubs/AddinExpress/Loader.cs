@@ -11,7 +11,9 @@
 // there. HostMain builds the Outlook stand-in and calls
 //     var module = ADXLoader.Load(typeof(AddinModule), outlookApp);
 // which creates the module, connects its Outlook event components and raises AddinStartupComplete.
-// When Outlook quits (OutlookApp.Quit) the module gets AddinBeginShutdown and is disposed.
+// When Outlook quits (OutlookApp.Quit) the module gets AddinBeginShutdown and is disposed. The domain is not
+// unloaded: it goes with the process, as Office's add-in domains do; Mono now and then aborts the whole process
+// when it unloads a domain whose thread-pool work (timer and socket callbacks) is still running.
 using System;
 using System.IO;
 using System.Reflection;
@@ -32,15 +34,8 @@ public static class ADXLoader
             ConfigurationFile = Path.GetFullPath(configFile),
         };
         var domain = AppDomain.CreateDomain(Path.GetFileName(configFile), null, setup);
-        try
-        {
-            var entry = (DomainEntry)domain.CreateInstanceAndUnwrap(typeof(DomainEntry).Assembly.FullName, typeof(DomainEntry).FullName);
-            return entry.Run(method.DeclaringType.AssemblyQualifiedName, method.Name, args);
-        }
-        finally
-        {
-            AppDomain.Unload(domain);
-        }
+        var entry = (DomainEntry)domain.CreateInstanceAndUnwrap(typeof(DomainEntry).Assembly.FullName, typeof(DomainEntry).FullName);
+        return entry.Run(method.DeclaringType.AssemblyQualifiedName, method.Name, args);
     }
 
     /// <summary>Creates the module, hands it the Outlook application and raises its startup.</summary>
