@@ -26,7 +26,7 @@ public class AuthClient
 
     private string _identityToken;
 
-    private readonly OidcClient _tokenClient;
+    private readonly OidcClient _oidcClient;
 
     private string _name;
 
@@ -38,11 +38,9 @@ public class AuthClient
         _credentialName = credentialName;
 
         int port = GetRandomUnusedPort();
-        string redirectUri = string.Format($"http://localhost:{port}/");
+        string redirectUri = $"http://localhost:{port}/";
 
-        string responseHtml = Constants.StringConstants.LoginResponseHtml;
-
-        SystemBrowser browser = new SystemBrowser(redirectUri, responseHtml);
+        SystemBrowser browser = new SystemBrowser(redirectUri, Constants.StringConstants.LoginResponseHtml);
 
         OidcClientOptions options = new OidcClientOptions
         {
@@ -59,7 +57,7 @@ public class AuthClient
 
         options.LoggerFactory.AddSerilog(Log.Logger);
 
-        _tokenClient = new OidcClient(options);
+        _oidcClient = new OidcClient(options);
     }
 
     private int GetRandomUnusedPort()
@@ -73,7 +71,7 @@ public class AuthClient
 
     public async Task<LoginDetails> SignInAsync()
     {
-        LoginResult result = await _tokenClient.LoginAsync();
+        LoginResult result = await _oidcClient.LoginAsync();
 
         if (result.IsError)
         {
@@ -100,12 +98,12 @@ public class AuthClient
 
     private async Task GetUserInfo()
     {
-        UserInfoResult response = await _tokenClient.GetUserInfoAsync(_accessToken);
+        UserInfoResult response = await _oidcClient.GetUserInfoAsync(_accessToken);
 
-        string? firtName = response.Claims.FirstOrDefault(c => c.Type == "given_name")?.Value;
+        string? firstName = response.Claims.FirstOrDefault(c => c.Type == "given_name")?.Value;
         string? lastName = response.Claims.FirstOrDefault(c => c.Type == "family_name")?.Value;
 
-        _name = string.Join(" ", new[] { firtName, lastName }.Where(n => !string.IsNullOrEmpty(n)));
+        _name = string.Join(" ", new[] { firstName, lastName }.Where(n => !string.IsNullOrEmpty(n)));
 
         _email = response.Claims.FirstOrDefault(c => c.Type == "email")?.Value;
     }
@@ -143,7 +141,7 @@ public class AuthClient
 
             var refreshToken = DecryptToken(credential.Password);
 
-            RefreshTokenResult response = await _tokenClient.RefreshTokenAsync(refreshToken);
+            RefreshTokenResult response = await _oidcClient.RefreshTokenAsync(refreshToken);
 
             if (response.IsError)
             {
@@ -225,8 +223,7 @@ public class AuthClient
         try
         {
             DateTime expiration = new JwtSecurityTokenHandler().ReadJwtToken(token).ValidTo;
-            DateTime now = DateTime.UtcNow;
-            return expiration < now.AddMinutes(5);
+            return expiration < DateTime.UtcNow.AddMinutes(5);
         }
         catch (Exception e)
         {
@@ -255,7 +252,7 @@ public class AuthClient
 
         ClearStoredToken();
 
-        await _tokenClient.LogoutAsync(request);
+        await _oidcClient.LogoutAsync(request);
     }
 
     public void ClearStoredToken()
@@ -272,7 +269,6 @@ public class AuthClient
 
     public List<Claim> GetClaims(string tokenString)
     {
-        JwtSecurityTokenHandler handler = new();
-        return handler.ReadJwtToken(tokenString).Claims.ToList();
+        return new JwtSecurityTokenHandler().ReadJwtToken(tokenString).Claims.ToList();
     }
 }

@@ -86,7 +86,7 @@ namespace IxsaLia.Login
         /// <summary>Logs user in with provided credentials and if successful stores token into memory and into Windows Credential Manager</summary>
         public async Task<bool> LoginAsync(string username, string password)
         {
-            var loginRequestString = new
+            var loginRequest = new
             {
                 client_id = _clientId,
                 connection = _connection,
@@ -97,7 +97,7 @@ namespace IxsaLia.Login
             };
 
             //authenticate
-            var result = await GetJTokenFromService(loginRequestString, _baseUrl + "/oauth/ro").ConfigureAwait(false);
+            var result = await GetJTokenFromService(loginRequest, _baseUrl + "/oauth/ro").ConfigureAwait(false);
 
             try
             {
@@ -155,7 +155,7 @@ namespace IxsaLia.Login
 
             credential.Load(); //refresh set username and password
 
-            var refreshRequestString = new
+            var refreshRequest = new
             {
                 client_id = _clientId,
                 grant_type = "urn:ietf:params:oauth:grant-type:jwt-bearer",
@@ -165,7 +165,7 @@ namespace IxsaLia.Login
             };
 
             // authenticate
-            var result = await GetJTokenFromService(refreshRequestString, _baseUrl + "/delegation").ConfigureAwait(false);
+            var result = await GetJTokenFromService(refreshRequest, _baseUrl + "/delegation").ConfigureAwait(false);
 
             //save the return id token as the stored id token for future requests
             return SaveTokenAndUpdateCredentialManager(result, false);
@@ -276,7 +276,7 @@ namespace IxsaLia.Login
             {
                 //Save as field in CredentialManager
                 Log("Storing token in credential manager");
-                var idToken = token.Value<string>("refresh_token") ?? string.Empty;
+                var refreshToken = token.Value<string>("refresh_token") ?? string.Empty;
 
                 var credential = new Credential { Target = _credentialName };
                 if (!credential.Exists())
@@ -284,13 +284,13 @@ namespace IxsaLia.Login
                     credential.PersistanceType = PersistanceType.LocalComputer;
                     credential.Type = CredentialType.Generic;
                     credential.Username = this.Email;
-                    credential.Password = idToken;
+                    credential.Password = refreshToken;
                     return credential.Save();
                 }
 
                 credential.Load();
                 credential.Username = this.Email;
-                credential.Password = idToken;
+                credential.Password = refreshToken;
                 return credential.Save();
 
             }
@@ -463,13 +463,13 @@ namespace IxsaLia.Login
 
                 var handler = new JwtSecurityTokenHandler();
 
-                var isTokenStillCurrent = true;
+                var isExpired = true;
                 if (handler.ReadToken(token) is JwtSecurityToken tokenInfo)
                 {
-                    isTokenStillCurrent = tokenInfo.ValidTo < DateTime.UtcNow.AddMinutes(-1);
+                    isExpired = tokenInfo.ValidTo < DateTime.UtcNow.AddMinutes(-1);
                 }
 
-                return !isTokenStillCurrent;
+                return !isExpired;
             }
             catch (Exception e)
             {
@@ -511,8 +511,7 @@ namespace IxsaLia.Login
             {
                 if (claims.Any(c => c.Type == t))
                 {
-                    Claim newClaim = new Claim(NameClaimType, claims.First(c => c.Type == t).Value, StringClaimValueType, issuer, issuer);
-                    claims.Add(newClaim);
+                    claims.Add(new Claim(NameClaimType, claims.First(c => c.Type == t).Value, StringClaimValueType, issuer, issuer));
                     break;
                 }
             }
@@ -538,13 +537,11 @@ namespace IxsaLia.Login
                         throw new InvalidOperationException(string.Format("Jwt10401: Only a single 'Actor' is supported. Found second claim of type: '{0}', value: '{1}'", "actor", jwtClaim.Value));
                     }
 
-                    var actor = new Claim(claimType, jwtClaim.Value, jwtClaim.ValueType, issuer, issuer, identity);
-                    identity.AddClaim(actor);
+                    identity.AddClaim(new Claim(claimType, jwtClaim.Value, jwtClaim.ValueType, issuer, issuer, identity));
                     continue;
                 }
 
-                var claim = new Claim(claimType, jwtClaim.Value, jwtClaim.ValueType, issuer, issuer, identity);
-                identity.AddClaim(claim);
+                identity.AddClaim(new Claim(claimType, jwtClaim.Value, jwtClaim.ValueType, issuer, issuer, identity));
             }
 
             return identity;
