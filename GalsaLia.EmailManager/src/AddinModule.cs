@@ -523,8 +523,7 @@ namespace GalsaLia.EmailManager
 
 			if(_useDramevex)
 			{
-				var mailItem = (iMail as Microsoft.Office.Interop.Outlook.MailItem);
-				iResult = ShowAddGalsaLiaXEmailDialog(mailItem, cType == 'S' && showReturnToMsgButton, cType == 'D', iTotal > 1);
+				iResult = ShowAddGalsaLiaXEmailDialog(iMail as Microsoft.Office.Interop.Outlook.MailItem, cType == 'S' && showReturnToMsgButton, cType == 'D', iTotal > 1);
 			}
 			else if(!Settings.Instance.IsEMOldDialog)
 			{
@@ -598,12 +597,11 @@ namespace GalsaLia.EmailManager
 			else
 			{
 				// Old Dialog
-				var temp = MessageBox.Show(
+				switch(MessageBox.Show(
 					new WindowWrapper(GetOutlookWindowHandle(targetWindow)),
 					"Add this email to GalsaLia?" +
 					"\r\nSubject: " + OutlookUtils.GetSubject(iMail), @"GalsaLia Email Manager Add-in",
-					MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-				switch(temp)
+					MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question))
 				{
 				case DialogResult.Yes:					iResult = 100; break;            // Yes
 				case DialogResult.No:					iResult = 101; break;            // No
@@ -814,7 +812,7 @@ namespace GalsaLia.EmailManager
 		public void SendToGalsaLia(object item, bool endOfGroup, bool pressedFromWithinOpenEmailWindow = false, string mailEntryId = "")
 		{
 			Outlook._MailItem mailItem = null;
-			Microsoft.Office.Interop.Outlook.MailItem mailItem14 = null;
+			Microsoft.Office.Interop.Outlook.MailItem dramevexMailItem = null;
 			if(item == null) return;
 
 			var shouldCleanItem = false;
@@ -879,18 +877,18 @@ namespace GalsaLia.EmailManager
 				{
 					if(!OutlookUserProperty.HasValue(item, "HNAlreadyFiled"))
 					{
-						mailItem14 = item as Microsoft.Office.Interop.Outlook.MailItem;
-						var dramevexPromptResult = ShowAddGalsaLiaXEmailDialog(mailItem14);
-						// 103 means "set aside" or already added by this user: the item is moved
+						dramevexMailItem = item as Microsoft.Office.Interop.Outlook.MailItem;
+						var dramevexPromptResult = ShowAddGalsaLiaXEmailDialog(dramevexMailItem);
+						// AddedToDRAMEVEX (103) means "set aside" or already added by this user: the item is moved
 						// without being saved to a .msg file.
-						if(dramevexPromptResult == 103)
+						if(dramevexPromptResult == Constants.csDramevexResultAddedToDRAMEVEX)
 						{
-							using(var persister = new GalsaLiaMailItemPersistence(item as Outlook._MailItem, false))
+							using(var persister = new GalsaLiaMailItemPersistence(mailItem, false))
 							{
 								persister.MoveItemToGalsaLiaFolder();
 							}
 						}
-						if(dramevexPromptResult != 100)
+						if(dramevexPromptResult != Constants.csDramevexResultProfileInDRAMEVEX)
 						{
 							return;
 						}
@@ -948,18 +946,18 @@ namespace GalsaLia.EmailManager
 					}
 				}
 
-				if(mailItem14 != null)
+				if(dramevexMailItem != null)
 				{
 					try
 					{
 						if(!pressedFromWithinOpenEmailWindow)
 						{
-							mailItem14.Close(Microsoft.Office.Interop.Outlook.OlInspectorClose.olDiscard);
+							dramevexMailItem.Close(Microsoft.Office.Interop.Outlook.OlInspectorClose.olDiscard);
 						}
 					}
 					catch (System.Exception e)
 					{
-						Log.Error(e, "Trying to close mailItem14 after sending to GalsaLia.");
+						Log.Error(e, "Trying to close dramevexMailItem after sending to GalsaLia.");
 					}
 				}
 
@@ -1012,7 +1010,7 @@ namespace GalsaLia.EmailManager
 					{
 						// The DWM attribute is chosen by Windows build; the value is 1 for the
 						// dark scheme and 0 otherwise.
-						var attribute = Environment.OSVersion.Version.Build >= 18985 ? 20 : 19;
+						var attribute = Environment.OSVersion.Version.Build >= 18985 ? Constants.DWMWA_USE_IMMERSIVE_DARK_MODE : Constants.DWMWA_USE_IMMERSIVE_DARK_MODE_BEFORE_20H1;
 						var valueToSet = _useDarkMode ? 1 : 0;
 						DwmSetWindowAttribute(window.Handle, attribute, ref valueToSet, 4);
 					}
@@ -1022,7 +1020,7 @@ namespace GalsaLia.EmailManager
 					{
 						// Returned after the window is created but before it is shown; the using
 						// block still disposes it.
-						return 103;
+						return Constants.csDramevexResultAddedToDRAMEVEX;
 					}
 
 					var result = window.ShowDialog();
@@ -1031,12 +1029,12 @@ namespace GalsaLia.EmailManager
 					{
 					// DramevexAddWindow's DialogResult values are mapped onto the same 100-104 codes
 					// used by the TaskDialog paths.
-					case DialogResult.Abort: return 100;            //yes
-					case DialogResult.No: return 101;               //no
-					case DialogResult.Cancel: return 104;           //return
-					case DialogResult.Retry: return 102;            //open galsalia
-					case DialogResult.OK: return 103;               //set aside not attached
-					default: return 101; //no
+					case DialogResult.Abort: return Constants.csDramevexResultProfileInDRAMEVEX;
+					case DialogResult.No: return Constants.csDramevexResultSkip;
+					case DialogResult.Cancel: return Constants.csDramevexResultSkipAll;
+					case DialogResult.Retry: return Constants.csDramevexResultCancelSend;
+					case DialogResult.OK: return Constants.csDramevexResultAddedToDRAMEVEX;
+					default: return Constants.csDramevexResultSkip;
 					}
 				}
 			}
@@ -1048,35 +1046,35 @@ namespace GalsaLia.EmailManager
 		public void SendSelection()
 		{
 			var explorer = OutlookApp.ActiveExplorer();
-			Outlook.Selection item = null;
+			Outlook.Selection selection = null;
 
 			try
 			{
-				item = explorer.Selection;
+				selection = explorer.Selection;
 			}
 			catch(Exception e)
 			{
 				Log.Debug(e, "An error occurred determining selection");
 			}
 
-			object item1 = null;
+			object selectedItem = null;
 			try
 			{
-				if(item == null || item.Count == 0)
+				if(selection == null || selection.Count == 0)
 					throw new EGalsaLiaException("No Items Selected. Unable to Send to GalsaLia.");
 
-				for(int i = 1; i <= item.Count; i++)
+				for(int i = 1; i <= selection.Count; i++)
 				{
 					try
 					{
-						bool isLastItem = i == item.Count;
-						item1 = item.Item(i);
+						bool isLastItem = i == selection.Count;
+						selectedItem = selection.Item(i);
 						Log.Debug("SendToGalsaLia from SendSelection");
-						SendToGalsaLia(item1, isLastItem);
+						SendToGalsaLia(selectedItem, isLastItem);
 					}
 					finally
 					{
-						OutlookUtils.ReleaseCom("SendSelection.item", ref item1);
+						OutlookUtils.ReleaseCom("SendSelection.item", ref selectedItem);
 					}
 				}
 			}
@@ -1086,7 +1084,7 @@ namespace GalsaLia.EmailManager
 			}
 			finally
 			{
-				OutlookUtils.ReleaseCom("SendSelection.selection", ref item);
+				OutlookUtils.ReleaseCom("SendSelection.selection", ref selection);
 				OutlookUtils.ReleaseCom("SendSelection.explorer", ref explorer);
 			}
 		}
@@ -1556,16 +1554,16 @@ namespace GalsaLia.EmailManager
 			Outlook.MAPIFolder folder = null;
 			Outlook.MAPIFolder recFolder = null;
 			Outlook.MAPIFolder sentFolder = null;
-			Outlook.MAPIFolder outlookSentMailItems = null;
+			Outlook.MAPIFolder outlookSentItemsFolder = null;
 
 			try
 			{
 				nameSpace = OutlookUtils.GetNameSpace(OutlookApplication.Current);
-				outlookSentMailItems = GalsaLiaFolderLocator.GetSentFolder(nameSpace);
+				outlookSentItemsFolder = GalsaLiaFolderLocator.GetSentFolder(nameSpace);
 				// HNDoNotFile exists on sent items that were declined, and also as an empty string
 				// after AddEmailPropertiesForSentEmail; HasValue decides whether either case stops
 				// processing here.
-				if(targetFolderEntryId == outlookSentMailItems.EntryID && OutlookUserProperty.HasValue(addinExpressItem, "HNDoNotFile"))
+				if(targetFolderEntryId == outlookSentItemsFolder.EntryID && OutlookUserProperty.HasValue(addinExpressItem, "HNDoNotFile"))
 				{
 					return;
 				}
@@ -1596,7 +1594,7 @@ namespace GalsaLia.EmailManager
 					Log.Debug("SendToGalsaLia from OnAddToFolder - Case 1");
 					SendToGalsaLia(addinExpressItem, true);
 				}
-				else if(targetFolderEntryId == outlookSentMailItems.EntryID)
+				else if(targetFolderEntryId == outlookSentItemsFolder.EntryID)
 				{
 					Log.Debug("We are in the Sent Folder, looking at subject: {Subject}", mailItem.Subject);
 					//Sent folder
@@ -1698,7 +1696,7 @@ namespace GalsaLia.EmailManager
 				OutlookUtils.ReleaseCom("OnAddToFolder.folder", ref folder);
 				OutlookUtils.ReleaseCom("OnAddToFolder.mRec", ref recFolder);
 				OutlookUtils.ReleaseCom("OnAddToFolder.mSent", ref sentFolder);
-				OutlookUtils.ReleaseCom("OnAddToFolder.sentFolder", ref outlookSentMailItems);
+				OutlookUtils.ReleaseCom("OnAddToFolder.sentFolder", ref outlookSentItemsFolder);
 				OutlookUtils.ReleaseCom("OnAddToFolder.nameSpace", ref nameSpace);
 			}
 		}

@@ -101,11 +101,10 @@ namespace GalsaLia.EmailManager.Common
     {
       object newItem = null;
       Outlook.MAPIFolder defaultFolder = null;
-      object inboxItem = null;
+      object draftItem = null;
       object moved = null;
 
-      Outlook.MAPIFolder defaultFolderItems = hnFolder;
-      Outlook.Items folderItems = defaultFolderItems.Items;
+      Outlook.Items folderItems = hnFolder.Items;
       try
       {
         try
@@ -144,16 +143,16 @@ namespace GalsaLia.EmailManager.Common
           {
             for (int i = 1; i <= folderItems.Count; i++)
             {
-              inboxItem = folderItems.Item(i);
-              if (OutlookUtils.GetSubject(inboxItem) == "GalsaLia Email Manager Settings Message")
+              draftItem = folderItems.Item(i);
+              if (OutlookUtils.GetSubject(draftItem) == "GalsaLia Email Manager Settings Message")
               {
                 if (moved != null)
                   Marshal.ReleaseComObject(moved);
                 // Each match found in Drafts is moved into the settings folder. Any earlier moved
                 // copy is released first, so only the last match is kept and returned.
-                moved = OutlookUtils.MailMove((Outlook._MailItem)inboxItem, defaultFolderItems);
+                moved = OutlookUtils.MailMove((Outlook._MailItem)draftItem, hnFolder);
               }
-              OutlookUtils.ReleaseCom(nameof(CreateSettingsMessage) + ".item1", ref inboxItem, true);
+              OutlookUtils.ReleaseCom(nameof(CreateSettingsMessage) + ".item1", ref draftItem, true);
             }
           }
           OutlookUtils.ReleaseCom(nameof(CreateSettingsMessage) + ".mail", ref mail, true);
@@ -163,7 +162,7 @@ namespace GalsaLia.EmailManager.Common
       {
         OutlookUtils.ReleaseCom(nameof(CreateSettingsMessage) + ".folder", ref defaultFolder, true);
         OutlookUtils.ReleaseCom(nameof(CreateSettingsMessage) + ".folderItems2", ref folderItems, true);
-        OutlookUtils.ReleaseCom(nameof(CreateSettingsMessage) + ".item2", ref inboxItem, true);
+        OutlookUtils.ReleaseCom(nameof(CreateSettingsMessage) + ".item2", ref draftItem, true);
       }
 
       return moved;
@@ -303,9 +302,9 @@ namespace GalsaLia.EmailManager.Common
       {
         int value = GetIntValue("HNDeleteOptions", 0);
         // The mapped 0 is only returned and cached. The stored 1 is not rewritten.
-        if (value == 1)
+        if (value == opCPrompt)
         {
-          value = 0; // maps ALWAYS WHEN DELETING opCPrompt onto ALWAYS opAPrompt
+          value = opAPrompt; // maps ALWAYS WHEN DELETING opCPrompt onto ALWAYS opAPrompt
         }
         SetDeleteOptions(value);
         return value;
@@ -325,9 +324,9 @@ namespace GalsaLia.EmailManager.Common
       get
       {
         int value = GetIntValue("HNSendOptions", 0);
-        if (value == 1)
+        if (value == opCPrompt)
         {
-          value = 0; // maps ALWAYS WHEN SENDING opCPrompt onto ALWAYS opAPrompt
+          value = opAPrompt; // maps ALWAYS WHEN SENDING opCPrompt onto ALWAYS opAPrompt
         }
         SetSendOptions(value);
         return value;
