@@ -69,11 +69,11 @@ namespace GalsaLia.EmailManager.Common
                     Log.Debug(" AddRegistyEntry Reg != null");
 
                     // Find one that's not already in use.
-                    foreach (String aValueName in rk.GetSubKeyNames())
+                    foreach (String subKeyName in rk.GetSubKeyNames())
                     {
                         // Subkey names that are not numbers parse as 0, so they never raise the
                         // index.
-                        int lIndex = Utils.StrToIntDef(aValueName, 0);
+                        int lIndex = Utils.StrToIntDef(subKeyName, 0);
                         if (index < lIndex)
                         {
                             index = lIndex;

@@ -33,7 +33,7 @@ namespace GalsaLia.EmailManager.Common
                     if (userProp != null)
                     {
                         HideCustomPropertiesWhenPrinting(userProp);
-                        userProp.Value = (object)sPropValue;
+                        userProp.Value = sPropValue;
                         mailItem.Save();
                         return true;
                     }

@@ -77,7 +77,7 @@ namespace GalsaLia.EmailManager.Common
             }
             else
             {
-                return $"{"From: "}{mailItem.SenderName}";
+                return $"From: {mailItem.SenderName}";
             }
         }
 
@@ -140,8 +140,7 @@ namespace GalsaLia.EmailManager.Common
             }
             try
             {
-                object prop = exchangeUser.GetType().InvokeMember("PrimarySmtpAddress", System.Reflection.BindingFlags.GetProperty, null, exchangeUser, new object[] { });
-                return prop.ToString();
+                return exchangeUser.GetType().InvokeMember("PrimarySmtpAddress", System.Reflection.BindingFlags.GetProperty, null, exchangeUser, new object[] { }).ToString();
             }
             finally
             {
@@ -158,7 +157,7 @@ namespace GalsaLia.EmailManager.Common
                 GalsaLia.EmailManager.Features.Com.LandLord<Outlook.Recipient> currentUser = Features.Users.UserContext.GetCurrentUser();
                 // The returned address is "" when the user's entry is Exchange but does not
                 // resolve.
-                currentUserEmail = GetSmtpAddress(currentUser.Tenant.AddressEntry as Outlook.AddressEntry); 
+                currentUserEmail = GetSmtpAddress(currentUser.Tenant.AddressEntry); 
             });
 
             return currentUserEmail;

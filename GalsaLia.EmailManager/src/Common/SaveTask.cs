@@ -91,7 +91,7 @@ namespace GalsaLia.EmailManager.Common
             // file.
             Guid streamGuid = Guid.NewGuid();
 
-            MultipartForm httPostedFileBase = null;
+            MultipartForm uploadForm = null;
 
             using (FileStream fileToReadFrom = new FileStream(_fileInformation.fullPath, FileMode.Open, FileAccess.Read))
             {
@@ -115,32 +115,32 @@ namespace GalsaLia.EmailManager.Common
                             memoryStream.SetLength(bytesread);
                         }
 
-                        httPostedFileBase = new MultipartForm(AppState.Settings.AppSettings.Settings["UploadServiceUrl"].Value);
-                        httPostedFileBase.CookieContainer = cookies;
-                        httPostedFileBase.SetField("flowTotalChunks", totalChunks.ToString());
-                        httPostedFileBase.SetField("uploadType", _fileInformation.fileTypeId.ToString(CultureInfo.InvariantCulture));
-                        httPostedFileBase.SetField("clientId", _fileInformation.clientId.ToString());
-                        httPostedFileBase.SetField("fileDbId", _fileInformation.fileId.ToString(CultureInfo.InvariantCulture));
+                        uploadForm = new MultipartForm(AppState.Settings.AppSettings.Settings["UploadServiceUrl"].Value);
+                        uploadForm.CookieContainer = cookies;
+                        uploadForm.SetField("flowTotalChunks", totalChunks.ToString());
+                        uploadForm.SetField("uploadType", _fileInformation.fileTypeId.ToString(CultureInfo.InvariantCulture));
+                        uploadForm.SetField("clientId", _fileInformation.clientId.ToString());
+                        uploadForm.SetField("fileDbId", _fileInformation.fileId.ToString(CultureInfo.InvariantCulture));
                         // Chunk numbers are 1-based.
-                        httPostedFileBase.SetField("flowChunkNumber", (i + 1).ToString());
-                        httPostedFileBase.SetField("flowChunkSize", memoryStream.Length.ToString());
-                        httPostedFileBase.SetField("flowTotalSize", fileSizeInBytes.ToString());
-                        httPostedFileBase.SetField("flowIdentifier", streamGuid.ToString());
-                        httPostedFileBase.SetField("flowFilename", _fileInformation.fileName);
-                        httPostedFileBase.FileContentType = "application/octet-stream";
-                        httPostedFileBase.AddHeader("Authorization", _fileInformation.authToken);
+                        uploadForm.SetField("flowChunkNumber", (i + 1).ToString());
+                        uploadForm.SetField("flowChunkSize", memoryStream.Length.ToString());
+                        uploadForm.SetField("flowTotalSize", fileSizeInBytes.ToString());
+                        uploadForm.SetField("flowIdentifier", streamGuid.ToString());
+                        uploadForm.SetField("flowFilename", _fileInformation.fileName);
+                        uploadForm.FileContentType = "application/octet-stream";
+                        uploadForm.AddHeader("Authorization", _fileInformation.authToken);
 
-                        httPostedFileBase.SendFileChunk(memoryStream, _fileInformation.fileName);
+                        uploadForm.SendFileChunk(memoryStream, _fileInformation.fileName);
 
                         // The upload stops at the first chunk the server does not accept, and that
                         // response is returned.
-                        if(httPostedFileBase.ResponseText.ToString().ToLower() != "true"){
-                            return httPostedFileBase;
+                        if(uploadForm.ResponseText.ToString().ToLower() != "true"){
+                            return uploadForm;
                         }
                     }
                 }
             }
-            return httPostedFileBase;
+            return uploadForm;
         }
 
         private bool isFileSmallEnoughToSendAllAtOnce(long fileSizeInBytes){
@@ -148,22 +148,22 @@ namespace GalsaLia.EmailManager.Common
         }
 
         private MultipartForm SendFileInOneChunk(long fileSizeInBytes){
-            MultipartForm httPostedFileBase = new MultipartForm(AppState.Settings.AppSettings.Settings["UploadServiceUrl"].Value);
-            httPostedFileBase.SetField("flowTotalChunks", "1");
-            httPostedFileBase.SetField("uploadType", _fileInformation.fileTypeId.ToString(CultureInfo.InvariantCulture));
-            httPostedFileBase.SetField("clientId", _fileInformation.clientId.ToString());
-            httPostedFileBase.SetField("fileDbId", _fileInformation.fileId.ToString(CultureInfo.InvariantCulture));
-            httPostedFileBase.SetField("flowChunkNumber", "1");
-            httPostedFileBase.SetField("flowChunkSize", fileSizeInBytes.ToString());
-            httPostedFileBase.SetField("flowTotalSize", fileSizeInBytes.ToString());
-            httPostedFileBase.SetField("flowIdentifier", Guid.NewGuid().ToString());
-            httPostedFileBase.SetField("flowFilename", _fileInformation.fileName);
-            httPostedFileBase.FileContentType = "application/octet-stream";
-            httPostedFileBase.AddHeader("Authorization", _fileInformation.authToken);
+            MultipartForm uploadForm = new MultipartForm(AppState.Settings.AppSettings.Settings["UploadServiceUrl"].Value);
+            uploadForm.SetField("flowTotalChunks", "1");
+            uploadForm.SetField("uploadType", _fileInformation.fileTypeId.ToString(CultureInfo.InvariantCulture));
+            uploadForm.SetField("clientId", _fileInformation.clientId.ToString());
+            uploadForm.SetField("fileDbId", _fileInformation.fileId.ToString(CultureInfo.InvariantCulture));
+            uploadForm.SetField("flowChunkNumber", "1");
+            uploadForm.SetField("flowChunkSize", fileSizeInBytes.ToString());
+            uploadForm.SetField("flowTotalSize", fileSizeInBytes.ToString());
+            uploadForm.SetField("flowIdentifier", Guid.NewGuid().ToString());
+            uploadForm.SetField("flowFilename", _fileInformation.fileName);
+            uploadForm.FileContentType = "application/octet-stream";
+            uploadForm.AddHeader("Authorization", _fileInformation.authToken);
             
-            httPostedFileBase.SendFile(_fileInformation.fullPath);
+            uploadForm.SendFile(_fileInformation.fullPath);
 
-            return httPostedFileBase;
+            return uploadForm;
         }
 
         private bool isUnauthorisedResponse(string responseText){

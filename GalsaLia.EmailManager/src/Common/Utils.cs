@@ -49,8 +49,7 @@ namespace GalsaLia.EmailManager.Common
         {
             Log.Debug("!!! GetAllFileVersionInfo");
 
-            FileVersionInfo fi = FileVersionInfo.GetVersionInfo(filename);
-            return fi.FileVersion;
+            return FileVersionInfo.GetVersionInfo(filename).FileVersion;
         }
 
         /// <summary>

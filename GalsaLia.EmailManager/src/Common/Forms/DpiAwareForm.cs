@@ -52,13 +52,11 @@ namespace GalsaLia.EmailManager.Common.Forms
         {
             if (m.Msg == WM_DPICHANGED)
             {
-                RECT suggestedRect = (RECT)Marshal.PtrToStructure(m.LParam, typeof(RECT));
                 RECT rect = (RECT)Marshal.PtrToStructure(m.LParam, typeof(RECT));
                 // Bounds are applied before DPI changes so FixDpi sees the new size.
                 SetBounds(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top);
                 // WM_DPICHANGED carries the new DPI in the low bits of WParam.
-                int dpi = (int)(m.WParam.ToInt64() & 0x7FFF);
-                DPI = dpi;
+                DPI = (int)(m.WParam.ToInt64() & 0x7FFF);
                 // Returning here skips the default handling in base.WndProc.
                 return;
             }
