@@ -25,7 +25,7 @@ namespace GalsaLia.EmailManager.Views {
             // Prefills the username field; the default empty string leaves it blank.
             wpfControl.UsernameText.Text = user;
             elementHost1.Child = wpfControl;
-            (elementHost1.Child as LoginControl).OnLogin += LoginWindow_OnLogin;
+            wpfControl.OnLogin += LoginWindow_OnLogin;
         }
         void LoginWindow_OnLogin(object sender, LoginControlEventArgs args) {
             Args = args;

@@ -44,9 +44,7 @@ namespace GalsaLia.EmailManager.Features.Cache
 
         private async Task<Client[]> GetFromServer()
         {
-            var clients = await _apiAccess.GetClientsAsync();
-
-            return clients;
+            return await _apiAccess.GetClientsAsync();
         }
 
         #endregion

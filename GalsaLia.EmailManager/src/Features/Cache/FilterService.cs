@@ -32,9 +32,9 @@ namespace GalsaLia.EmailManager.Features.Cache
         {
             // The team id is appended to the key. For example, team 12 uses
             // "AllDocumentFilters12", and no team uses the bare key.
-            var teamName = !teamId.HasValue ? string.Empty : teamId.ToString();
+            var teamKeySuffix = !teamId.HasValue ? string.Empty : teamId.ToString();
 
-            var filters = forceServerFetch ? null : GetFromCache<Filter[]>(AllDocumentFiltersCacheKey + teamName);
+            var filters = forceServerFetch ? null : GetFromCache<Filter[]>(AllDocumentFiltersCacheKey + teamKeySuffix);
 
             if (filters != null)
             {
@@ -42,7 +42,7 @@ namespace GalsaLia.EmailManager.Features.Cache
             }
 
             filters = await GetAllForDocumentsFromServer(teamId);
-            AddToCache(filters, AllDocumentFiltersCacheKey + teamName);
+            AddToCache(filters, AllDocumentFiltersCacheKey + teamKeySuffix);
 
             return filters;
         }

@@ -44,9 +44,7 @@ namespace GalsaLia.EmailManager.Features.Cache
 
         private async Task<Team[]> GetFromServer()
         {
-            var teams = await _apiAccess.GetTeamsAsync();
-
-            return teams;
+            return await _apiAccess.GetTeamsAsync();
         }
 
         #endregion

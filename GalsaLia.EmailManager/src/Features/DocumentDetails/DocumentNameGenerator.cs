@@ -28,13 +28,13 @@ namespace GalsaLia.EmailManager.Features.DocumentDetails
 				// Uses the first recipient, or ReceivedByName when there are none.
 				var recipient = mail.Recipients.Count > 0 ? mail.Recipients.Item(1).Name : mail.ReceivedByName;
 				// Matching the current user's name means the mail is filed as "From" the sender.
-				var isFromMe = recipient == currentUser.Tenant.Name;
+				var isToMe = recipient == currentUser.Tenant.Name;
 				var subject = GalsaLiaFileNameSanitiser.SanitiseFileName(OutlookUtils.GetSubject(mail));
 
 				return string.Format(
 					DocumentNameFormat,
-					isFromMe ? "From" : "To",
-					isFromMe ? mail.SenderName : recipient,
+					isToMe ? "From" : "To",
+					isToMe ? mail.SenderName : recipient,
 					subject.Length > 56 ? subject.Substring(0, 56) : subject);
 			}
 			finally

@@ -118,10 +118,10 @@ namespace GalsaLia.EmailManager.Features.DramevexAddDetails
                 return;
             }
 
-            // M11 is the device scale the window already applies, so dpiScale is the effective
+            // M11 is the device scale the window already applies, so effectiveDpi is the window's
             // DPI; at 150% it is 144, and a requested dpi of 96 gives scale 96 / 144 ≈ 0.667.
-            var dpiScale = (96.0d * hwndSource.CompositionTarget.TransformToDevice.M11);
-            var scale = dpi / dpiScale;
+            var effectiveDpi = (96.0d * hwndSource.CompositionTarget.TransformToDevice.M11);
+            var scale = dpi / effectiveDpi;
             ScaleTransform scaleTransform = null;
             // A scale within 0.001 of 1 sets the transform to null, clearing any earlier scaling
             // instead of stacking an identity transform.
@@ -146,17 +146,17 @@ namespace GalsaLia.EmailManager.Features.DramevexAddDetails
             SendToDramevex?.Invoke(this, EventArgs.Empty);
         }
 
-        private void Skip(object args, EventArgs e)
+        private void Skip(object sender, EventArgs e)
         {
             Skipped?.Invoke(this, EventArgs.Empty);
         }
 
-        private void SkipAll(object args, EventArgs e)
+        private void SkipAll(object sender, EventArgs e)
         {
             SkippedAll?.Invoke(this, EventArgs.Empty);
         }
 
-        public void Return(object args, EventArgs e)
+        public void Return(object sender, EventArgs e)
         {
             Returned?.Invoke(this, EventArgs.Empty);
         }

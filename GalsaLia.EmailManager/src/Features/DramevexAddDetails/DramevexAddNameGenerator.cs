@@ -33,14 +33,14 @@ namespace GalsaLia.EmailManager.Features.DramevexAddDetails
                 // With no recipients, the received-by name is used instead.
                 var recipient = mail.Recipients.Count > 0 ? mail.Recipients[1].Name : mail.ReceivedByName;
 
-                // The mail counts as sent when the first recipient's name equals the current
-                // user's name.
-                var isDocumentSent = recipient == currentUser.Tenant.Name;
+                // The mail was sent to the current user when the first recipient's name equals
+                // the current user's name.
+                var isToMe = recipient == currentUser.Tenant.Name;
 
                 var documentName =
                     GalsaLiaFileNameSanitiser.SanitiseFileName(string.Format(DocumentNameFormat,
-                                                                           isDocumentSent ? "From" : "To",
-                                                                           isDocumentSent
+                                                                           isToMe ? "From" : "To",
+                                                                           isToMe
                                                                                ? mail.SenderName
                                                                                : recipient.Trim('\''),
                                                                            OutlookUtils.GetSubject(mail)));

@@ -11,7 +11,7 @@ namespace GalsaLia.EmailManager.Features.Users
 		/// </summary>
 		public static Func<LandLord<Outlook.Recipient>> DefaultStrategy = () =>
 		{
-			return new LandLord<Outlook.Recipient>((Outlook.Recipient)((Outlook._NameSpace)OutlookApplication.Current.Session).CurrentUser);
+			return new LandLord<Outlook.Recipient>(OutlookApplication.Current.Session.CurrentUser);
 		};
 
 		public static LandLord<Outlook.Recipient> GetCurrentUser()

@@ -30,8 +30,8 @@ namespace GalsaLia.EmailManager.Features.VersionTolerance
 					pi = Marshal.GetIUnknownForObject(o);
 					// IID of the MAPI IMAPIProp interface, needed before HrGetOneProp can be
 					// called.
-					var c = new Guid("00020303-0000-0000-C000-000000000046");
-					Marshal.QueryInterface(pi, ref c, out propObj);
+					var iidIMAPIProp = new Guid("00020303-0000-0000-C000-000000000046");
+					Marshal.QueryInterface(pi, ref iidIMAPIProp, out propObj);
 
 					if (propObj != IntPtr.Zero)
 					{
